@@ -31,7 +31,7 @@ namespace UtilsLib.ThreadTools
             Tuple<int, Action<bool>> box = new Tuple<int, Action<bool>>(timeout, shutdown_action);
             Send((Message msg) => // interrupt or abort
             {
-                lock (shutdown_action) { Monitor.PulseAll(shutdown_action); } // pulse to notice the caller that the interrupt or abort happens maybe
+                lock (box) { Monitor.PulseAll(box); } // pulse to notice the caller that the interrupt or abort happens maybe
                 Thread.CurrentThread.Abort();
                 return null;
             }, box);

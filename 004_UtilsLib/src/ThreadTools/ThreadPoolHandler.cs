@@ -88,10 +88,12 @@ namespace UtilsLib.ThreadTools
             lock(sht)
             {
                 var timeout = sht.Item1;
-                var status = Monitor.Wait(sht, timeout);
+                // The shutdown message, sent with sht as its object, pulses sht; one that is no
+                // longer waiting has already run.
+                var status = !IsWaiting(sht) || Monitor.Wait(sht, timeout);
                 var thread = processThread;
                 if (!status && thread != null) AbortableThread.AsyncThreadAbort(thread, InterruptTimeout, AbortTimeout, null);
-                sht.Item2(Monitor.Wait(sht, timeout));
+                sht.Item2(status || Monitor.Wait(sht, timeout));
             }
         }
         public override void BeginShutdown(Action<bool> shutdown_action, int timeout)
@@ -99,11 +101,10 @@ namespace UtilsLib.ThreadTools
             var t = new Tuple<int, Action<bool>>(timeout, shutdown_action);
             Send((msg) =>
             {
-                // Pulses the action object to wake doShutdown before this pool thread aborts
-                // itself.
-                lock (shutdown_action)
+                // Pulses the tuple to wake doShutdown before this pool thread aborts itself.
+                lock (t)
                 {
-                    Monitor.PulseAll(shutdown_action);
+                    Monitor.PulseAll(t);
                 }
                 Thread.CurrentThread.Abort();
                 return null;
