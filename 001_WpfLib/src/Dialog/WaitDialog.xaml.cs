@@ -29,6 +29,7 @@ namespace WpfLib.Dialog
             InitializeComponent();
 
             Lib.SetResources(this);
+            buttonPanel.ButtonClick += AbortClick;
 
             Owner = owner;
         }
