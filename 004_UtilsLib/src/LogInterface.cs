@@ -50,6 +50,10 @@ namespace UtilsLib
         /// </summary>
         Detail = 0x0040,
         /// <summary>
+        /// Warnings
+        /// </summary>
+        Warning = 0x0080,
+        /// <summary>
         /// Передачи
         /// </summary>
         CommunicationSend = 0x0100,
@@ -81,23 +85,31 @@ namespace UtilsLib
         /// Group-4
         /// </summary>
         Group4   = 0x8000,
+        /// <summary>
+        /// Input the user has to look at (shown as an error in the program's console)
+        /// </summary>
+        Input    = 0x10000,
+        /// <summary>
+        /// Not a message type but a mode flag: the program's console lists exceptions too.
+        /// </summary>
+        Popup    = 0x20000,
 
         /// <summary>
-        /// Normal level omits Verbose, Detail and the Group flags.
+        /// Normal level omits Verbose, Detail, the Group flags and Popup.
         /// </summary>
-        Level_Normal = Fatal | Assert | Exception | Normal | Error | CommunicationSend | CommunicationReceive | CommunicationError | File,
+        Level_Normal = Fatal | Assert | Exception | Normal | Error | Warning | Input | CommunicationSend | CommunicationReceive | CommunicationError | File,
         /// <summary>
         /// Verbose level adds Verbose to Level_Normal.
         /// </summary>
-        Level_Verbose = Fatal | Assert | Exception | Normal | Error | Verbose | CommunicationSend | CommunicationReceive | CommunicationError | File,
+        Level_Verbose = Fatal | Assert | Exception | Normal | Error | Warning | Input | Verbose | CommunicationSend | CommunicationReceive | CommunicationError | File,
         /// <summary>
-        /// Detailed level adds Detail to Level_Verbose; the Group flags appear only in Level_All.
+        /// Detailed level adds Detail to Level_Verbose; the Group flags and Popup appear only in Level_All.
         /// </summary>
-        Level_Detailed = Fatal | Assert | Exception | Normal | Error | Verbose | Detail | CommunicationSend | CommunicationReceive | CommunicationError | File,
+        Level_Detailed = Fatal | Assert | Exception | Normal | Error | Warning | Input | Verbose | Detail | CommunicationSend | CommunicationReceive | CommunicationError | File,
         /// <summary>
-        /// Covers every flag from Fatal through Group4, including unused bits such as 0x0080.
+        /// Covers every flag from Fatal through Popup.
         /// </summary>
-        Level_All      = 0x0FFFF,
+        Level_All      = 0x3FFFF,
         /// <summary>
         /// No category matches, so nothing passes this mask.
         /// </summary>

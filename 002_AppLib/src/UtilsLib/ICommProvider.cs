@@ -13,7 +13,9 @@ namespace UtilsLib
         BeforeTransmit  = 0x04,
         AfterTransmit   = 0x08,
         BeforeReceive   = 0x10,
-        AfterReceive    = 0x20
+        AfterReceive    = 0x20,
+        /// <summary>Only the bytes that Communication holds back from a read (ReceiveByte).</summary>
+        ReceiveBuffer   = 0x40
     }
 
 	/// <summary>

@@ -576,7 +576,7 @@ namespace fac_wieg_configurator
 
         private Object disconnectResult(Message arg)
         {
-            Log.Write(LogType.NOTIFY, Properties.Strings.strDisconnected);
+            Log.Write(LogType.Normal, Properties.Strings.strDisconnected);
             lblConnState.Text = Properties.Strings.strDisconnected;
             // The settings page needs a connection, so the view falls back to the monitor after a
             // disconnect.
@@ -635,21 +635,21 @@ namespace fac_wieg_configurator
                             if ((lastState.LastId != state.LastId || lastState.LastId_Bits != state.LastId_Bits) ||
                                  lastState.LastId_Time != state.LastId_Time)
                             {
-                                Log.Write(LogType.NOTIFY, string.Format("ID: {0}", state.LastId_String));
+                                Log.Write(LogType.Normal, string.Format("ID: {0}", state.LastId_String));
                             }
                         }
                         lastState = state;
                     }
                     else
                     {
-                        Log.Write(LogType.ERROR, "Invalid msg.Obj type");
+                        Log.Write(LogType.Error, "Invalid msg.Obj type");
                     }
                     break;
                 case 3:
                     Comm.Disconnect(disconnectResult);
                     break;
                 default:
-                    Log.Write(LogType.ERROR, string.Format("Error {0}", msg.Arg1));
+                    Log.Write(LogType.Error, string.Format("Error {0}", msg.Arg1));
                     break;
             }
             return null;
@@ -664,11 +664,11 @@ namespace fac_wieg_configurator
 
                 if (info == null)
                 {
-                    Log.Write(LogType.ERROR, "Invalid msg.Obj type");
+                    Log.Write(LogType.Error, "Invalid msg.Obj type");
                 }
                 else
                 {
-                    Log.Write(LogType.NOTIFY, "Connected");
+                    Log.Write(LogType.Normal, "Connected");
                     // The device config is loaded into the form first and then made the baseline,
                     // overriding the changes the setter's own events recorded.
                     this.Config = info.Config;
@@ -682,7 +682,7 @@ namespace fac_wieg_configurator
             }
             else
             {
-                Log.Write(LogType.NOTIFY, String.Format("Can't connect error={0}", msg.Arg1));
+                Log.Write(LogType.Normal, String.Format("Can't connect error={0}", msg.Arg1));
             }
             return null;
         }
@@ -1152,13 +1152,13 @@ namespace fac_wieg_configurator
                 Brush color = OkColor;
                 switch (type)
                 {
-                    case LogType.ERROR:
-                    case LogType.EXCEPTION:
-                    case LogType.INPUT:
+                    case LogType.Error:
+                    case LogType.Exception:
+                    case LogType.Input:
                         color = BadColor;
                         break;
                 }
-                if ((type != LogType.EXCEPTION) || (Log.LogMode & LogMode.POPUP) != 0)
+                if ((type != LogType.Exception) || (Log.LogMode & LogType.Popup) != 0)
                 {
                     Run r = new Run(text);
                     r.Foreground = color;

@@ -170,7 +170,7 @@ namespace AppLib.Lib.Comm
 
             if (cfg_par.GetInt(NetUtils.cfgBaudrate, out intV)) BaudRate = intV;
             if (cfg_par.GetInt(NetUtils.cfgDataBits, out intV)) DataBits = intV;
-            if (cfg_par.GetLowerTrimString(NetUtils.cfgParity, ref str))
+            if (cfg_par.GetLowerTrimString(NetUtils.cfgParity, out str))
             {
                 Parity = CommSerial.StringToParity(str);
             }
@@ -361,12 +361,11 @@ namespace AppLib.Lib.Comm
                 }
                 else
                 {
-                    // If the timed read returned nothing, FirstChar keeps its previous value, so a
-                    // one-byte array is returned even after a timeout.
-                    Rec = new byte[] { FirstChar[0] };
+                    // A timed read that returned nothing gives the empty array.
+                    if (rxCnt != 0) Rec = new byte[] { FirstChar[0] };
                 }
             }
-            if (CommLog) { if (Rec != null && Rec.Length > 0) Log.Write(LogType.CommRec, "{0} {1}", LogName, Rec.ToHexadecimalString(), 32); }
+            if (CommLog) { if (Rec != null && Rec.Length > 0) Log.Write(LogType.CommunicationReceive, "{0} {1}", LogName, Rec.ToHexadecimalString(), 32); }
 
             return Rec;
         }
@@ -391,7 +390,7 @@ namespace AppLib.Lib.Comm
             }
             if (CommLog)
             {
-                Log.Write(LogType.CommSend, "{0} {1}", LogName, buffer.ToHexadecimalString(), 32);
+                Log.Write(LogType.CommunicationSend, "{0} {1}", LogName, buffer.ToHexadecimalString(), 32);
             }
         }
 
@@ -531,7 +530,7 @@ namespace AppLib.Lib.Comm
                                                     // overwrites the buffer, so a handler must copy any
                                                     // bytes it keeps.
                                                     ReceiveHandler(ReceiveBuffer, (int)rxCnt, ReceiveState);
-                                                    if (CommLog) { Log.Write(LogType.CommRec, "{0} {1}", LogName, ReceiveBuffer, Math.Min(rxCnt, 32)); }
+                                                    if (CommLog) { Log.Write(LogType.CommunicationReceive, "{0} {1}", LogName, ReceiveBuffer, Math.Min(rxCnt, 32)); }
                                                 }
                                                 finally { Monitor.Enter(this); }
                                             }
@@ -637,7 +636,7 @@ namespace AppLib.Lib.Comm
         {
             if (FtdiHandle != IntPtr.Zero)
             {
-                Log.Write(LogType.DebugError, "Destruktor CommFtdi(" + ToString() + "): Handle neni uzavřeno! Před vyvolaním destruktoru je potřeba volat Close, nebo Dispose");
+                Log.Write(LogType.Error, "Destruktor CommFtdi(" + ToString() + "): Handle neni uzavřeno! Před vyvolaním destruktoru je potřeba volat Close, nebo Dispose");
                 Dispose();
             }
         }

@@ -190,7 +190,7 @@ namespace AppLib.Lib.Comm
 						if ((packet != null) && (packet.Status == HidDeviceData.ReadStatus.Success)) {
 							byte[] buf = ReportEncoder.Decode(hidDevice, packet.Data);
 							ByteBuffer rr = new ByteBuffer(buf, true);
-							if (commLog) { Log.Write(LogType.DevicePacketIn, rr.ToString()); }
+							if (commLog) { Log.Write(LogType.CommunicationReceive, rr.ToString()); }
 							return buf;
 						}
 						else { return new byte[0]; }
@@ -241,7 +241,7 @@ namespace AppLib.Lib.Comm
 		/// <summary>
 		/// Splits the buffer into reports. The encoder advances pos and decreases size, and an
 		/// encoder that returns an empty report must set size to 0, otherwise this loop never ends.
-		/// Example: size 100 with a 64-byte output report gives a 64-byte chunk, then a 36-byte
+		/// Example: size 100 with a 64-byte output report gives a 62-byte chunk, then a 38-byte
 		/// chunk.
 		/// </summary>
 		public void Transmit(byte[] buffer, int size, double timeout)
@@ -252,7 +252,7 @@ namespace AppLib.Lib.Comm
 					byte[] buf = ReportEncoder.Encode(hidDevice, buffer, ref pos, ref size);
 					if (buf.Length > 0) {
 						hidDevice.Write(buf, CommTimeout.TimeoutToMs(timeout));
-						if (commLog) Log.Write(LogType.DevicePacketOut, StringUtils.ToHexadecimalString(buf, ' ', 256));
+						if (commLog) Log.Write(LogType.CommunicationSend, StringUtils.ToHexadecimalString(buf, ' ', 256));
 					}
 				}
 			}
@@ -311,8 +311,8 @@ namespace AppLib.Lib.Comm
 		{
 			// Report layout: [0] report ID, [1] payload length, then the payload. The length must
 			// fit inside the report, otherwise nothing is returned. Example: a 64-byte report with
-			// [1] = 5 yields bytes 2 through 6.
-			if ((data.Length >= 3) && (data[1] < data.Length - 2)) { return UtilsLib.Lib.SubArray<byte>(data, 2, data[1]); } // HID SpyBi
+			// [1] = 5 yields bytes 2 through 6; [1] may be at most 62.
+			if ((data.Length >= 3) && (data[1] <= data.Length - 2)) { return UtilsLib.Lib.SubArray<byte>(data, 2, data[1]); } // HID SpyBi
 			return new byte[0];
 		}
 
@@ -320,7 +320,7 @@ namespace AppLib.Lib.Comm
 		{
 			byte[] rep;
 			// Plus 2 jsou report ID a zaslana delka
-			int sendSize = Math.Min(length, (int)device.Capabilities.OutputReportByteLength);
+			int sendSize = Math.Min(length, device.Capabilities.OutputReportByteLength - 2);
 			// A non-positive size ends the caller's loop by setting length to 0.
 			if (sendSize <= 0) {
 				rep = new byte[0];

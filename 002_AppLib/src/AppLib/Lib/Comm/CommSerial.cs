@@ -213,7 +213,7 @@ namespace AppLib.Lib.Comm
 					ret = new byte[pos];
 					Array.Copy(_ReadBuffer, ret, pos);
 					if (CommLog) {
-						Log.Write(UtilsLib.LogType.DevicePacketIn, "{0} {1}", CommPort.PortName, ret.ToHexadecimalString(' '));
+						Log.Write(UtilsLib.LogType.CommunicationReceive, "{0} {1}", CommPort.PortName, ret.ToHexadecimalString(' '));
 					}
 				}
 			}
@@ -237,7 +237,7 @@ namespace AppLib.Lib.Comm
 
 			// handshake
 			string str = null;
-			if (cfg_par.GetLowerTrimString(NetUtils.cfgHandshake, ref str)) {
+			if (cfg_par.GetLowerTrimString(NetUtils.cfgHandshake, out str)) {
 				switch (str) {
 				case "xon":
 				case "xoff":
@@ -261,7 +261,7 @@ namespace AppLib.Lib.Comm
 
 			if (cfg_par.GetInt(NetUtils.cfgDataBits, out value)) CommPort.DataBits = value;
 			// parita
-			if (cfg_par.GetLowerTrimString(NetUtils.cfgParity, ref str)) {
+			if (cfg_par.GetLowerTrimString(NetUtils.cfgParity, out str)) {
 				CommPort.Parity = CommSerial.StringToParity(str);
 			}
 			// stopbity
@@ -286,7 +286,7 @@ namespace AppLib.Lib.Comm
 		{
 			if ((buffer != null) && (buffer.Length != 0) && (IsConnected)) {
 				if (CommLog) {
-					Log.Write(LogType.DevicePacketOut, "{0} {1}", CommPort.PortName, buffer.ToHexadecimalString(' '));
+					Log.Write(LogType.CommunicationSend, "{0} {1}", CommPort.PortName, buffer.ToHexadecimalString(' '));
 				}
 				CommPort.BaseStream.Write(buffer, 0, size);
 			}
@@ -329,7 +329,7 @@ namespace AppLib.Lib.Comm
 				byte[] buffer = new byte[count];
 				CommPort.Read(buffer, 0, count);
 				if (CommLog) {
-					Log.Write(LogType.DevicePacketIn, "{0} {1}", CommPort.PortName, buffer.ToHexadecimalString(' '));
+					Log.Write(LogType.CommunicationReceive, "{0} {1}", CommPort.PortName, buffer.ToHexadecimalString(' '));
 				}
 
 				if (ReceiveHander != null) ReceiveHander(buffer, count, ReceiveState);

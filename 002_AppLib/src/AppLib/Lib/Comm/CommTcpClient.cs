@@ -220,7 +220,7 @@ namespace AppLib.Lib.Comm {
 					Array.Copy(ReceiveBuffer, rcv, count);
 
 					if (CommLog) {
-                        Log.Write(LogType.RecClient, "{0} {1}",
+                        Log.Write(LogType.CommunicationReceive, "{0} {1}",
 							Server ?? this.GetType().Name,
 							StringUtils.ToHexadecimalString(rcv, ' ', count));
 					}
@@ -253,7 +253,7 @@ namespace AppLib.Lib.Comm {
                 if (AsyncReceive_) {
                     CommSocket.BeginSend(buffer.SubArray(0, size), 0, size, 0, SendCallback, CommSocket);
                     if (CommLog) {
-                        Log.Write(LogType.SndClient, "{0} {1}",
+                        Log.Write(LogType.CommunicationSend, "{0} {1}",
                             Server ?? this.GetType().Name,
                             StringUtils.ToHexadecimalString(buffer, ' ', size));
                     }
@@ -265,7 +265,7 @@ namespace AppLib.Lib.Comm {
                         CommSocket.SendTimeout = rto;
                     CommSocket.Send(buffer, size, SocketFlags.None);
                     if (CommLog) {
-                        Log.Write(LogType.SndClient, "{0} {1}", Server ?? this.GetType().Name, StringUtils.ToHexadecimalString(buffer, ' ', size));
+                        Log.Write(LogType.CommunicationSend, "{0} {1}", Server ?? this.GetType().Name, StringUtils.ToHexadecimalString(buffer, ' ', size));
                     }
                 }
 			}
@@ -348,7 +348,7 @@ namespace AppLib.Lib.Comm {
                 if (buf != null && length > 0) {
                     cont = true;
                     if (CommLog) {
-                        Log.Write(LogType.RecClient, "{0} {1}",
+                        Log.Write(LogType.CommunicationReceive, "{0} {1}",
                             Server ?? this.GetType().Name, StringUtils.ToHexadecimalString(buf, ' ', length));
                     }
                     try {

@@ -45,7 +45,7 @@ namespace AppLib.Lib.Comm
 
 		public const uint CRC8_MAXIM_START = 0x0000;
 		public const uint CRC8_MAXIM_POLYNOM = 0x31;
-		public const CrcMode CRC8_MAXIM_MODE = CrcMode.CRC8;
+		public const CrcMode CRC8_MAXIM_MODE = CrcMode.CRC8 | CrcMode.Reverse;
 		public const uint CRC8_MAXIM_FINAL_XOR = 0x0000;
 
 		public const uint CRC32_START = 0xffffffff;
@@ -322,7 +322,7 @@ namespace AppLib.Lib.Comm
 
 		public static CRC CreateCRC8_MAXIM()
 		{
-			return new CRC(CRC8_MAXIM_START, CRC8_MAXIM_POLYNOM, CRC8_MAXIM_FINAL_XOR, CrcMode.CRC8);
+			return new CRC(CRC8_MAXIM_START, CRC8_MAXIM_POLYNOM, CRC8_MAXIM_FINAL_XOR, CRC8_MAXIM_MODE);
 		}
 
 		/// <summary>
@@ -330,7 +330,7 @@ namespace AppLib.Lib.Comm
 		/// </summary>
 		public static CRC CreateCRC8_DALLAS()
 		{
-			return new CRC(CRC8_MAXIM_START, CRC8_MAXIM_POLYNOM, CRC8_MAXIM_FINAL_XOR, CrcMode.CRC8);
+			return new CRC(CRC8_MAXIM_START, CRC8_MAXIM_POLYNOM, CRC8_MAXIM_FINAL_XOR, CRC8_MAXIM_MODE);
 		}
 
 		public static CRC CreateCRC32()

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text;
 using HidLibrary;
 
 namespace AppLib.Lib.Comm
@@ -11,6 +12,14 @@ namespace AppLib.Lib.Comm
 		public string Product = null;
 		public string SerialNumber = null;
 		public HidDevice Device = null;
+
+		/// <summary>
+		/// A HID string descriptor's UTF-16 bytes as text, without the trailing zeros.
+		/// </summary>
+		private static string HidString(byte[] data)
+		{
+			return Encoding.Unicode.GetString(data).TrimEnd('\0');
+		}
 
 		/// <summary>
 		/// Returns every attached device that matches any search entry, where a zero id or null
@@ -45,9 +54,13 @@ namespace AppLib.Lib.Comm
 									// Opened shared for read and write so other handles are not
 									// locked out. Any exception below counts as no match.
 									hid.OpenDevice(DeviceMode.NonOverlapped, DeviceMode.NonOverlapped, ShareMode.ShareRead | ShareMode.ShareWrite);
-									hid.ReadManufacturer(out manufacturer);
-									hid.ReadProduct(out product);
-									hid.ReadSerialNumber(out serial_number);
+									byte[] text;
+									hid.ReadManufacturer(out text);
+									manufacturer = HidString(text);
+									hid.ReadProduct(out text);
+									product = HidString(text);
+									hid.ReadSerialNumber(out text);
+									serial_number = HidString(text);
 									if ((si.Manufacturer == null || si.Manufacturer == manufacturer)
 									&& (si.Product == null || si.Product == product)
 									&& (si.SerialNumber == null || si.SerialNumber == serial_number))

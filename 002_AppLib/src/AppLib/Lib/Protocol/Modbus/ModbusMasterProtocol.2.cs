@@ -899,10 +899,10 @@ namespace AppLib.Lib.Protocol.Modbus
           if( ((byte)slave) == data[offset] )
             done = true;
           else
-            Log.Write( LogType.DEBUG, string.Format( "Chybna adresa modbus zarizeni {0}, ocekavana {1}", data[offset], slave ));
+            Log.Write( LogType.Verbose, string.Format( "Chybna adresa modbus zarizeni {0}, ocekavana {1}", data[offset], slave ));
         }
         else
-          Log.Write( LogType.WARNING, string.Format( "Kratka data pri testu adresy. Pozadovano {0}, delka {1}", offset+1, data.Length ));
+          Log.Write( LogType.Warning, string.Format( "Kratka data pri testu adresy. Pozadovano {0}, delka {1}", offset+1, data.Length ));
 
         return done;
       }
@@ -915,10 +915,10 @@ namespace AppLib.Lib.Protocol.Modbus
           if( ((byte)fc) == data[offset] )
             done = true;
           else
-            Log.Write( LogType.DEBUG, string.Format( "Neocekavany kod modbus funkce {0}, ocekavany {1}", data[offset], fc ));
+            Log.Write( LogType.Verbose, string.Format( "Neocekavany kod modbus funkce {0}, ocekavany {1}", data[offset], fc ));
         }
         else
-          Log.Write( LogType.WARNING, string.Format( "Kratka data pri testu funkce. Pozadovano {0}, delka {1}", offset+1, data.Length ));
+          Log.Write( LogType.Warning, string.Format( "Kratka data pri testu funkce. Pozadovano {0}, delka {1}", offset+1, data.Length ));
 
         return done;
       }
@@ -934,7 +934,7 @@ namespace AppLib.Lib.Protocol.Modbus
         int coil_bytes = (coil_count + 7) >> 3;
         if( data.Length < offset + 3 + coil_bytes )
         {
-          Log.Write( LogType.WARNING, string.Format( "Kratka data ve zprave modbus. Pozadovano {0}, delka {1}", offset + 3 + coil_bytes, data.Length ));
+          Log.Write( LogType.Warning, string.Format( "Kratka data ve zprave modbus. Pozadovano {0}, delka {1}", offset + 3 + coil_bytes, data.Length ));
           return null;
         }
 
@@ -942,7 +942,7 @@ namespace AppLib.Lib.Protocol.Modbus
 
         if( coil_counted < coil_count )
         {
-          Log.Write( LogType.WARNING, string.Format( "Malo vysledku ve zprave modbus {0}, ocekavano {1}", coil_counted, coil_count ));
+          Log.Write( LogType.Warning, string.Format( "Malo vysledku ve zprave modbus {0}, ocekavano {1}", coil_counted, coil_count ));
           return null;
         }
 
@@ -964,14 +964,14 @@ namespace AppLib.Lib.Protocol.Modbus
 
         if( data.Length < offset + 3 + 2*reg_count )
         {
-          Log.Write( LogType.WARNING, string.Format( "Kratka data ve zprave modbus. Pozadovano {0}, delka {1}", offset + 3 + 2*reg_count, data.Length ));
+          Log.Write( LogType.Warning, string.Format( "Kratka data ve zprave modbus. Pozadovano {0}, delka {1}", offset + 3 + 2*reg_count, data.Length ));
           return null;
         }
 
         int reg_counted = data[offset+2] >> 1;
         if( reg_counted < reg_count )
         {
-          Log.Write( LogType.WARNING, string.Format( "Malo vysledku ve zprave modbus {0}, ocekavano {1}", reg_counted, reg_count ));
+          Log.Write( LogType.Warning, string.Format( "Malo vysledku ve zprave modbus {0}, ocekavano {1}", reg_counted, reg_count ));
           return null;
         }
 

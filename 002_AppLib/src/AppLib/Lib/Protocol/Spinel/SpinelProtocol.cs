@@ -229,7 +229,7 @@ namespace AppLib.Lib.Protocol.Spinel {
 		//! \param	data	送信データ
 		void log(byte[] data) {
 			if (commLog || (data.Length >= 5 && logAddress == data[4])) {
-				Log.Write(LogType.PROTOCOL, StringUtils.ToHexadecimalString(data, ' ', 256));
+				Log.Write(LogType.CommunicationSend, StringUtils.ToHexadecimalString(data, ' ', 256));
 			}
 		}
 
@@ -265,7 +265,7 @@ namespace AppLib.Lib.Protocol.Spinel {
 		//! \return	受信パケットのByteBuffer。受信完了で無い時は null。
 		public ByteBuffer ReceiveEvent(byte input) {
 			ByteBuffer final_packet = null;
-			if (commDetailLog) Log.Write(LogType.TRANSMIT, "ReceiveEvent: " + input.ToString("X2") + " " + RecBuffer.Count);
+			if (commDetailLog) Log.Write(LogType.Detail, "ReceiveEvent: " + input.ToString("X2") + " " + RecBuffer.Count);
 			// ASCII形式の場合は \r (0x0D) が来るまで受け取り
 			if (RecBuffer.Count >= 2 && (RecBuffer[1] == FormatAsciiByte)) {
 				RecBuffer.Write(input);
@@ -299,7 +299,7 @@ namespace AppLib.Lib.Protocol.Spinel {
 				}
 			}
 			if (commDetailLog && final_packet!=null)
-				Log.Write(LogType.TRANSMIT, "ReceiveEvent: result=" + final_packet);
+				Log.Write(LogType.Detail, "ReceiveEvent: result=" + final_packet);
 			return final_packet;
 		}
 
@@ -348,7 +348,7 @@ namespace AppLib.Lib.Protocol.Spinel {
 				}
 			}
 			if (commDetailLog && packet!=null)
-				Log.Write(LogType.TRANSMIT, "ReceivePacket: result=" + packet);
+				Log.Write(LogType.Detail, "ReceivePacket: result=" + packet);
 			return packet;
 		}
 
@@ -408,7 +408,7 @@ namespace AppLib.Lib.Protocol.Spinel {
 						if (packet_ok) {                                        // OK のパケットを入力
 							final_packet = packet;
 							if (commLog || packet[AddressPosition]==logAddress)
-								Log.Write(LogType.TRANSMIT, packet.ToString());
+								Log.Write(LogType.Detail, packet.ToString());
 						}
 						else final_packet = null;
 					}
@@ -463,7 +463,7 @@ namespace AppLib.Lib.Protocol.Spinel {
 		//! \param	count	受信データ数
 		//! \param	state	受信ハンドラーに受け渡すオブジェクト
 		void AsyncReceiveHandler(byte[] buffer, int count, object state) {
-			if (commDetailLog) Log.Write(LogType.TRANSMIT, "AsyncReceiveHandler: " + StringUtils.ToHexadecimalString(buffer, ' ', count));
+			if (commDetailLog) Log.Write(LogType.Detail, "AsyncReceiveHandler: " + StringUtils.ToHexadecimalString(buffer, ' ', count));
 			if (buffer == null || count == 0) {
 				AsynchronousPacketEvent(null, state);
 			}
@@ -500,7 +500,7 @@ namespace AppLib.Lib.Protocol.Spinel {
 								if (packet != null && packet.Count >= DataPosition) {       // (Prefix + Fmt + size[2] + Adr) + (Sig + Inst)
 									if (packet[FormatPosition] == FormatByte && TestChecksum(packet) == 0) {
 										if (commLog || packet[AddressPosition] == logAddress)
-											Log.Write(LogType.TRANSMIT, "Async Message: " + packet.ToString());
+											Log.Write(LogType.Detail, "Async Message: " + packet.ToString());
 										// The handler gets a clone because RecBuffer is cleared
 										// right after this call.
 										AsynchronousPacketEvent((ByteBuffer)packet.Clone(), state); // ハンドラー呼び出し
