@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
-using System.Windows.Media;
 
 namespace WpfLib
 {
@@ -22,19 +21,19 @@ namespace WpfLib
         }
 
         /// <summary>
-        /// The first descendant of parent, in the visual tree, of type T with the given name, or null.
+        /// The first descendant of parent, in the logical tree, of type T with the given name, or
+        /// null. The logical tree is there as soon as InitializeComponent has run.
         /// </summary>
         public static T FindChild<T>(DependencyObject parent, string name) where T : FrameworkElement
         {
-            if (parent == null) return null;
-            int count = VisualTreeHelper.GetChildrenCount(parent);
-            for (int i = 0; i < count; i++)
+            foreach (object child in LogicalTreeHelper.GetChildren(parent))
             {
-                DependencyObject child = VisualTreeHelper.GetChild(parent, i);
-                T element = child as T;
-                if (element != null && element.Name == name) return element;
-                element = FindChild<T>(child, name);
-                if (element != null) return element;
+                DependencyObject element = child as DependencyObject;
+                if (element == null) continue;
+                T found = element as T;
+                if (found != null && found.Name == name) return found;
+                found = FindChild<T>(element, name);
+                if (found != null) return found;
             }
             return null;
         }

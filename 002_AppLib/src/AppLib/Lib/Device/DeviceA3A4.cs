@@ -36,6 +36,8 @@ namespace AppLib.Lib.Device
 		ERR_RESPONSE_MASK = 0x100		// STandardni priznak chybove zpravy
     };
 
+	public const int DEVICE_RESULT_OK = 0;
+
 	public const int CMD_ERROR = 0x70;
 	public const int CMD_RESPONSE_MASK = 0x80;
 

@@ -278,12 +278,11 @@ namespace AppLib.Lib.Device
             if (rslt == 0)
             {
                 // From offset 7 the reply holds hour, minute and second, then one byte that is not
-                // read, then day, month, year. The year byte is used directly, so values 0-99 give
-                // years in the first century.
+                // read, then day, month, year. The year byte counts from 2000.
                 if (param.Length >= 16)
                 {
                     int pos = 7;
-                    date = new DateTime(param[pos + 6], param[pos + 5], param[pos + 4], param[pos], param[pos + 1], param[pos + 2]);
+                    date = new DateTime(2000 + param[pos + 6], param[pos + 5], param[pos + 4], param[pos], param[pos + 1], param[pos + 2]);
                 }
                 else
                 {

@@ -17,8 +17,8 @@ namespace AppLib.Lib.IO
           Transform.TransformBlock(this.IV, 0, this.IV.Length, this.XorBlock, 0);
           XorIndex = 0;
         }
-        IV[XorIndex] = data[i];
-        data[i] ^= XorBlock[XorIndex++]; 
+        data[i] ^= XorBlock[XorIndex];
+        IV[XorIndex++] = data[i];
       }
     }
 
@@ -30,8 +30,8 @@ namespace AppLib.Lib.IO
         Transform.TransformBlock(this.IV, 0, this.IV.Length, this.XorBlock, 0);
         XorIndex = 0;
       }
-      IV[XorIndex] = data;
-      data ^= XorBlock[XorIndex++];     
+      data ^= XorBlock[XorIndex];
+      IV[XorIndex++] = data;
       return data;
     }
 
@@ -44,8 +44,8 @@ namespace AppLib.Lib.IO
           Transform.TransformBlock(this.IV, 0, this.IV.Length, this.XorBlock, 0);
           XorIndex = 0;
         }
-        data[i] ^= XorBlock[XorIndex];
-        IV[XorIndex++] = data[i]; 
+        IV[XorIndex] = data[i];
+        data[i] ^= XorBlock[XorIndex++];
       }
     }
 
@@ -56,8 +56,8 @@ namespace AppLib.Lib.IO
         Transform.TransformBlock(this.IV, 0, this.IV.Length, this.XorBlock, 0);
         XorIndex = 0;
       }
-      data ^= XorBlock[XorIndex];
-      IV[XorIndex++] = data;
+      IV[XorIndex] = data;
+      data ^= XorBlock[XorIndex++];
       return data;
     }
   }

@@ -14,7 +14,7 @@ using System.Windows.Input;
 using System.Windows.Documents;
 using System.IO.Ports;
 using AppLib.Lib.Comm;
-using UtilsLib.StringUtils;
+using static UtilsLib.StringUtils;
 using System.Management;
 
 namespace AppLib.Visual.Control

@@ -69,8 +69,9 @@ namespace AppLib.Lib.Protocol.Modbus
       /// </summary>
       public double ReceiveTimeout { get; set; }
 
-      // konfigurace offsetu pro staré obrázky
-      ModbusAddressConfig addressConfig = null;
+      // konfigurace offsetu pro staré obrázky: the five-digit table (coils 1, inputs 10001,
+      // input registers 30001, holding registers 40001)
+      ModbusAddressConfig addressConfig = ModbusAddressConfig.Create_FiveDigitsAddress();
 
       #region Podpora offsetů
 
@@ -210,6 +211,22 @@ namespace AppLib.Lib.Protocol.Modbus
       #endregion
 
       #region Construction
+      /// <summary>
+      /// Vstupní konfigurace protokolu. With create_provider the Communication is made from the
+      /// same configuration. The limits are the Modbus maxima per request, every function code is
+      /// allowed and the reply timeout is 1 s.
+      /// </summary>
+      public ModbusMasterProtocol(StringUtils.ConfigParams cfg, bool create_provider)
+      {
+        if( create_provider )
+          Communication = new Communication( cfg );
+        ReceiveTimeout = 1.0;
+        MaxReadRegisters = 125;
+        MaxReadBits = 2000;
+        MaxWriteRegisters = 123;
+        MaxWriteBits = 1968;
+      }
+
       /// <summary>
       /// Vstupní konfigurace protokolu
       /// </summary>

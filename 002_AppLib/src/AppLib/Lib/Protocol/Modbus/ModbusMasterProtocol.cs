@@ -51,7 +51,7 @@ namespace AppLib.Lib.Protocol.Modbus {
 			// registers 400001-465536.
 			CoilStatusMax = first_register + 0xffff;
 
-			InputStatusOffset = first_register + 0x18680;
+			InputStatusOffset = first_register + 0x186A0;
 			InputStatusMax = InputStatusOffset + 0xffff;
 
 			InputRegisterOffset = first_register + 0x493e0;
