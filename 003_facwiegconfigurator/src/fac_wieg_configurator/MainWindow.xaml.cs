@@ -1171,6 +1171,11 @@ namespace fac_wieg_configurator
 
         public void Flush() { }
 
+        /// <summary>
+        /// Closing the log closes nothing here (Window.Close would close the window).
+        /// </summary>
+        void LogInterface.Close() { }
+
         private void BtnMonErase_Click(object sender, RoutedEventArgs e)
         {
             lstConsole.Items.Clear();
