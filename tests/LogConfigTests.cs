@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using UtilsLib;
@@ -7,15 +6,6 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Collects what Log hands to a provider.</summary>
-    class ListLog : LogInterface
-    {
-        public List<string> Lines = new List<string>();
-        public void Write(LogType type, string text) { lock (Lines) Lines.Add(text); }
-        public void Flush() { }
-        public void Close() { }
-    }
-
     [Collection("Log")]
     public class LogConfigTests
     {
@@ -43,29 +33,30 @@ namespace Tests
             Assert.Equal(LogType.Level_Verbose, Log.LogMode);
             Assert.IsType<LogToConsole>(Log.LogProvider[0]);
 
-            var list = new ListLog();
-            Log.LogProvider.Add(list);
+            // The console provider is read through Console.Out; other tests may log meanwhile.
+            var writer = new StringWriter();
+            TextWriter old = Console.Out;
+            Console.SetOut(writer);
             try
             {
                 Log.Write(LogType.Verbose, "shown {0}", 1);
                 Log.Write(LogType.Detail, "hidden");
                 Log.Write(LogType.Error, "{braces} kept");
-                Assert.Equal(2, list.Lines.Count);
-                Assert.EndsWith(" shown 1", list.Lines[0]);
-                Assert.EndsWith(" ER:{braces} kept", list.Lines[1]);
-
                 // The full call-site stack follows the messages (short traces keep Windows' numbered lines only).
                 Log.LogShortStackTrace = false;
                 Log.Write("context: ", new InvalidOperationException("outer", new ArgumentException("inner")));
-                string text = list.Lines[2];
-                Assert.Contains("EX:context: outer\r\ninner\r\n", text);
-                Assert.Contains("LogStartsFromTheConfiguredSettingsAndFiltersByMode", text);
             }
             finally
             {
-                Log.LogProvider.Remove(list);
+                Console.SetOut(old);
                 Log.LogShortStackTrace = true;
             }
+            string text = writer.ToString();
+            Assert.Contains(" shown 1" + Environment.NewLine, text);
+            Assert.DoesNotContain("hidden", text);
+            Assert.Contains(" ER:{braces} kept" + Environment.NewLine, text);
+            Assert.Contains("EX:context: outer\r\ninner\r\n", text);
+            Assert.Contains("LogStartsFromTheConfiguredSettingsAndFiltersByMode", text);
         }
 
         [Fact]
@@ -82,17 +73,6 @@ namespace Tests
             Assert.Equal("first line over ten bytes\r\n", File.ReadAllText(Path.Combine(dir, "roll.bak")));
             Assert.Equal("second\r\n", File.ReadAllText(Path.Combine(dir, "roll.txt")));
             Directory.Delete(dir, true);
-        }
-
-        [Fact]
-        public void ConsoleProviderWritesTheText()
-        {
-            var writer = new StringWriter();
-            TextWriter old = Console.Out;
-            Console.SetOut(writer);
-            try { new LogToConsole().Write(LogType.Normal, "to console"); }
-            finally { Console.SetOut(old); }
-            Assert.Equal("to console" + Environment.NewLine, writer.ToString());
         }
     }
 }
