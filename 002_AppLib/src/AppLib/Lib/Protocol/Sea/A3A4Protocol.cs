@@ -13,10 +13,10 @@ namespace AppLib.Lib.Protocol.Sea {
 	/// and replies have the same form.
 	/// </summary>
 	public class A3A4Protocol : IDisposable {
-		public const byte Header1 = 0xA3;
-		public const byte Header2 = 0xA4;
-		public const int HeaderSize = 3;										// A3 A4 N
-		public const int TailSize = 2;											// CRC
+		private const byte Header1 = 0xA3;
+		private const byte Header2 = 0xA4;
+		private const int HeaderSize = 3;										// A3 A4 N
+		private const int TailSize = 2;											// CRC
 		public const int RESULT_OK = 0;
 		public const int RESULT_NO_RESPONSE = -1;								// silence, or no reply with a valid CRC
 
@@ -41,7 +41,7 @@ namespace AppLib.Lib.Protocol.Sea {
 		/// <summary>
 		/// The frame around data (data[0] is the command).
 		/// </summary>
-		public static byte[] MakePacket(byte[] data) {
+		private static byte[] MakePacket(byte[] data) {
 			byte[] packet = new byte[HeaderSize + data.Length + TailSize];
 			packet[0] = Header1;
 			packet[1] = Header2;
@@ -56,7 +56,7 @@ namespace AppLib.Lib.Protocol.Sea {
 		/// <summary>
 		/// Whether the CRC at the end of a whole frame fits.
 		/// </summary>
-		public static bool TestChecksum(byte[] packet) {
+		private static bool TestChecksum(byte[] packet) {
 			if (packet.Length < HeaderSize + TailSize) return false;
 			uint crc = Crc.BufferChecksum(packet, 0, packet.Length - TailSize);
 			return packet[packet.Length - 2] == (byte)crc && packet[packet.Length - 1] == (byte)(crc >> 8);
