@@ -1,5 +1,4 @@
 using System;
-using System.Threading.Tasks;
 
 namespace UtilsLib
 {
@@ -8,18 +7,12 @@ namespace UtilsLib
   /// </summary>
   public static class ExceptionUtils
   {
-    static bool started = false;
-
     /// <summary>
-    /// Logs through Log every exception that no code of the process catches, unobserved task
-    /// exceptions included. Later calls do nothing.
+    /// Logs through Log every exception that no code of the process catches.
     /// </summary>
     public static void Exceptions_StartLog()
     {
-      if (started) return;
-      started = true;
       AppDomain.CurrentDomain.UnhandledException += (sender, e) => Log.Write("Unhandled exception: ", e.ExceptionObject as Exception);
-      TaskScheduler.UnobservedTaskException += (sender, e) => Log.Write("Unobserved task exception: ", e.Exception);
     }
   }
 }
