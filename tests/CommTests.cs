@@ -81,6 +81,14 @@ namespace Tests
                 Assert.Equal('z', comm.ReceiveByte(1.0));
                 Assert.Equal(-1, comm.ReceiveByte(0.1));
 
+                // Disconnect keeps the socket, and Connect connects it again.
+                Assert.True(comm.Disconnect());
+                Assert.True(comm.Connect());
+                peer.Dispose();
+                Assert.True(accepted.TryTake(out peer, 5000));
+                comm.Transmit(Bytes("again"));
+                Assert.Equal(Bytes("again"), peer.Receive(2.0));
+
                 var got = new BlockingCollection<byte[]>();
                 comm.SetAsyncReceiveHandler((buffer, count, state) => got.Add(buffer == null ? null : buffer.Take(count).ToArray()), null);
                 comm.AsyncReceive = true;

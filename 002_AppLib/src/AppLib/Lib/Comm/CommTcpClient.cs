@@ -125,35 +125,24 @@ namespace AppLib.Lib.Comm {
 				Disconnect();
 			IPAddress[] ipaddrs = NetUtils.GetServerIP(Server);
 			if (ipaddrs != null) {
-                if (CommSocket != null) {
-                    Socket s = CommSocket;
-                    CommSocket = null;
-                    // CommSocket is cleared while connecting an existing socket, so if
-                    // connect_with_timeout throws, the field stays null. In this branch rslt stays
-                    // false, so the socket is nulled again after the call and no async receive is
-                    // started.
+                // A socket kept by Disconnect(true) is connected again; otherwise a new one is made.
+                if (CommSocket == null)
+                    CommSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
+                try {
                     connect_with_timeout(ipaddrs);
-                    CommSocket = s;
                 }
-                else {
-                    Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
-                    CommSocket = socket;
-                    try {
-                        connect_with_timeout(ipaddrs);
-                    }
-                    catch(Exception exc) {
-                        // On a failed connect the closed socket is dropped so IsConnected and
-                        // later calls do not see it.
-                        CommSocket = null;
-                        throw exc;
-                    }
-                    if (Communication.CanLog(this))
-                        CommLog = true;
-                    IsConnected_ = true;
-                    rslt = true;
+                catch(Exception exc) {
+                    // On a failed connect the closed socket is dropped so IsConnected and
+                    // later calls do not see it.
+                    CommSocket = null;
+                    throw exc;
                 }
+                if (Communication.CanLog(this))
+                    CommLog = true;
+                IsConnected_ = true;
+                rslt = true;
             }
-            // Background receive starts only after a successful new connection, and only if
+            // Background receive starts only after a successful connection, and only if
             // AsyncReceive was switched on beforehand.
             if (rslt)
 				StartAsyncReceive();
