@@ -47,12 +47,15 @@ namespace Tests
         public void ThisThreadHandler()
         {
             var h = new ThisThreadHandler();
-            var t = new Thread(h.HandleMessages);
+            bool returned = false;
+            var t = new Thread(() => { h.HandleMessages(); returned = true; });
             // HandleMessages sets the handler's thread when it starts.
             h.Send(m => null);
             t.Start();
             Exercise(h);
             Assert.False(t.IsAlive);
+            // The shutdown message ends HandleMessages itself, not an interrupt.
+            Assert.True(returned);
         }
 
         [Fact]

@@ -35,6 +35,7 @@ namespace UtilsLib.ThreadTools
             Send((Message msg) => // interrupt or abort
             {
                 abort = true;
+                messageEvent.Set(); // wakes HandleMessages so it sees abort
                 return null;
             }, box);
             ThreadPool.QueueUserWorkItem(new WaitCallback((state)=>
@@ -68,7 +69,7 @@ namespace UtilsLib.ThreadTools
 
         /// <summary>
         /// After each pass the loop sleeps until the next timed message is due or a send sets the
-        /// event. abort is checked only between passes.
+        /// event; the shutdown message sets the event too. abort is checked only between passes.
         /// </summary>
         public void HandleMessages()
         {
