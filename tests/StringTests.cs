@@ -23,6 +23,12 @@ namespace Tests
             Environment.SetEnvironmentVariable("GS_TEST", "val");
             Assert.Equal("val;val", GlobalString.Format("[$Env ; %GS_TEST% %GS_TEST%]"));
             Assert.Equal("42", GlobalString.Format("[$Config Test.Number]"));
+            // An unquoted argument keeps "]]" as written.
+            string result = null;
+            var t = new System.Threading.Thread(() => result = GlobalString.Format("[$Upper a]]b]")) { IsBackground = true };
+            t.Start();
+            Assert.True(t.Join(5000));
+            Assert.Equal("A]]B", result);
         }
 
         [Fact]

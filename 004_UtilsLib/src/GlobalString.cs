@@ -305,7 +305,7 @@ namespace UtilsLib
                 else
                 {
                   i = n;
-                  while (i < end && !char.IsWhiteSpace(value[i]) && value[i] != ']') i++;
+                  while (i < end && !char.IsWhiteSpace(value[i])) i++;
                   if (i > n) parameters.Add(value.Substring(n, i - n));
                   n = i;
                 }
