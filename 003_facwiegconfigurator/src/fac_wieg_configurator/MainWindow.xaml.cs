@@ -390,7 +390,7 @@ namespace fac_wieg_configurator
                     // Throws IndexOutOfRange when nothing is selected (index -1). The catch below
                     // then returns a partly filled config.
                     config.Wiegand_Bits = wiegandBitsConverter[cbxWiegandBits.SelectedIndex];
-                    // The Tag holds the size in bits ("16" or "32"), so the displayed label can
+                    // The Tag holds the size in registers ("2" or "6"), so the displayed label can
                     // change without affecting the stored value.
                     string tag = ((ComboBoxItem)cbxWiegandDataSize.SelectedItem).Tag.ToString();
                     UInt32.TryParse(tag, out config.Wiegand_DataSize);
