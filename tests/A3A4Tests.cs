@@ -27,6 +27,8 @@ namespace Tests
                 Assert.Equal(Device.ProductNumber, info.ProductNumber);
                 Assert.Equal(Device.FirmwareVersion, info.Version);
                 Assert.Equal(1u, info.ProtocolVersion);
+                // The request has the reply's layout: version and variant one byte each.
+                Assert.Equal(new byte[] { 3, 1, 0, 0xC5, 0x88, 0x32, 0, 0, 0, 2, 3 }, new DeviceA3A4.CmdInfoData(1, 0xC58832, 2, 3).Command);
 
                 // An unknown command gets the error reply.
                 byte[] response;

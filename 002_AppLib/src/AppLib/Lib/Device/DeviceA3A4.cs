@@ -118,12 +118,11 @@ namespace AppLib.Lib.Device
 				ByteBuffer bb = new ByteBuffer(32);
 
 				bb.Write((byte)CMD_INFO);
-				// Both one-byte fields are truncated to a byte and then sent as two big-endian
-				// bytes, so the high byte is always 0.
-				bb.Write_BE((short)(byte)ProtocolVersion);
+				// Protocol version and hardware variant are one byte each, as FromCmd reads them.
+				bb.Write((byte)ProtocolVersion);
 				bb.Write_BE((uint)ProductNumber);
 				bb.Write_BE((uint)Version);
-				bb.Write_BE((short)(byte)HwVariant);
+				bb.Write((byte)HwVariant);
 				
 				return bb.ToArray();
 			}
@@ -139,8 +138,6 @@ namespace AppLib.Lib.Device
 				ByteBuffer bb = new ByteBuffer(data,true);
 				bb.ReadIndex = 4;
 				ret = new CmdInfoData();
-				// Each one-byte field is read from the first byte of its pair, unlike the two-byte
-				// encoding in Command.
 				ret.ProtocolVersion = bb.Read_Byte();
 				ret.ProductNumber = bb.Read_UInt32_BE();
 				ret.Version = bb.Read_UInt32_BE();
