@@ -175,6 +175,10 @@ namespace Tests
                 Assert.Equal(2, inputs.Count(i => i));
                 Assert.Equal(0, papago.SetOutputs(3, true, 4u, false, "5", true, 0, true));
                 Assert.Equal(new byte[] { 0x83, 0x04, 0x85 }, sent[DeviceSpinel.INST_SET_OUTPUT]);
+                Assert.Equal(0, papago.SetOutput(3, true));
+                Assert.Equal(new byte[] { 0x83 }, sent[DeviceSpinel.INST_SET_OUTPUT]);
+                Assert.Equal(0, papago.SetOutput(2, false));
+                Assert.Equal(new byte[] { 0x02 }, sent[DeviceSpinel.INST_SET_OUTPUT]);
                 Assert.Equal(0, papago.SetUserData(4, new byte[] { 9 }));
                 Assert.Equal(new byte[] { 4, 9 }, sent[DeviceSpinel.INST_SET_USER_DATA]);
 

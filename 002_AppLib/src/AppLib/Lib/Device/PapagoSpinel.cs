@@ -44,8 +44,8 @@ namespace AppLib.Lib.Device
       int ret = -1;
 
       byte[] resp;
-      // The parameter always addresses output 1; the output argument is not used here.
-      byte[] param = new byte[] { (byte)(state ? (0x80 | 0x01) : 0x01) };
+      // The output number in the low bits and 0x80 for the state, as out_list builds it.
+      byte[] param = new byte[] { (byte)(state ? (0x80 | output) : output) };
 			ret = spinel.MasterSendAndReceive(addr, (byte)INST_SET_OUTPUT, param, out resp);
 
       return ret;
