@@ -74,8 +74,8 @@ namespace AppLib.Visual.Control
 
 		public int DataBits
 			{
-			// Falls back to 1, not 8, when the text does not parse.
-			get { int b; int res = 1; if (SerialPort_DataBits != null) if (int.TryParse(SerialPort_DataBits.Text, out b)) res = b; return res; }
+			// Falls back to 8, a serial line's default, when the text does not parse.
+			get { int b; int res = 8; if (SerialPort_DataBits != null) if (int.TryParse(SerialPort_DataBits.Text, out b)) res = b; return res; }
 			set { LocalLockEventChange = true; try { if (SerialPort_DataBits != null) SerialPort_DataBits.Text = value.ToString(); } finally { LocalLockEventChange = false; } }
 			}
 
@@ -321,9 +321,9 @@ namespace AppLib.Visual.Control
       // An editable ComboBox has no TextChanged event of its own; the routed event bubbles up from
       // its inner TextBox.
       if (SerialPort_Baudrate != null) SerialPort_Baudrate.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler(SerialPort_TextChanged));
-      // Only Port and Parity get SelectionChanged; the DataBits and StopBits branches in the
-      // handler are therefore never reached.
       if (SerialPort_Parity != null) SerialPort_Parity.SelectionChanged += SerialPort_SelectionChanged;
+      if (SerialPort_DataBits != null) SerialPort_DataBits.SelectionChanged += SerialPort_SelectionChanged;
+      if (SerialPort_StopBits != null) SerialPort_StopBits.SelectionChanged += SerialPort_SelectionChanged;
       }
 
     private void SerialPort_SelectionChanged(object sender, SelectionChangedEventArgs e)
