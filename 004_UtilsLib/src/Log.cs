@@ -383,8 +383,7 @@ namespace UtilsLib
     {
       if (ex != null)
       {
-        // This asserts only when the Assert flag is not set, the opposite of Assert(Exception).
-        if (!(((LogMode | SpecialLogMode) & LogType.Assert) == LogType.Assert))
+        if (((LogMode | SpecialLogMode) & LogType.Assert) == LogType.Assert)
         {
           Write(ex);
           Trace.Assert(false, ex.Message);
