@@ -70,7 +70,9 @@ namespace Tests
                 ICommProvider peer;
                 Assert.True(accepted.TryTake(out peer, 5000));
 
-                comm.Transmit(Bytes("abc"));
+                // Only size bytes of a longer array are sent and recorded.
+                comm.Transmit(Bytes("abcdef"), 3, 1.0);
+                Assert.Equal(3, comm.LastTrasnmitBytes);
                 Assert.Equal(Bytes("abc"), peer.Receive(2.0));
                 peer.Transmit(Bytes("xyz"), 3, 1.0);
                 Thread.Sleep(100);

@@ -690,8 +690,7 @@ namespace AppLib.Lib.Comm {
 			if (Provider != null) { 
 				lock(Provider) {
 					Provider.Transmit(buffer,size, timeout); 
-					// The whole array length is recorded, not size.
-					LastTrasnmitBytes = buffer.Length; 
+					LastTrasnmitBytes = size; 
 				} 
 			} 
 		}
