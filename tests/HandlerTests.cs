@@ -84,6 +84,23 @@ namespace Tests
         }
 
         [Fact]
+        public void RemoveWakesTheInvokeCallerOfARemovedMessage()
+        {
+            var h = new ThreadHandler();
+            var busy = new ManualResetEventSlim();
+            h.Send(m => { busy.Wait(5000); return null; });
+            object result = "none";
+            var caller = new Thread(() => result = h.Invoke(5, m => "ran")) { IsBackground = true };
+            caller.Start();
+            while (!h.IsWaiting(5)) Thread.Sleep(10);
+            h.Remove(5);
+            Assert.True(caller.Join(2000));
+            Assert.Null(result);
+            busy.Set();
+            Assert.True(h.Shutdown(1000));
+        }
+
+        [Fact]
         public void ExceptionEventGetsAFailingMessage()
         {
             var h = new ThreadHandler();

@@ -51,6 +51,13 @@ namespace Tests
             p.Remove("text");
             Assert.Equal("port=5;Provider=SERIAL;host=127.0.0.1;debug=1", p.ToString());
             Assert.Equal(p.ToString(), StringUtils.ConfigParams.Create(p.ToString()).ToString());
+            // Values with a separator or a leading quote come back as they were.
+            var tricky = StringUtils.ConfigParams.Create("a=1");
+            tricky["a"] = "x;y";
+            tricky["b"] = "\"q";
+            var back = StringUtils.ConfigParams.Create(tricky.ToString());
+            Assert.Equal("x;y", back["a"]);
+            Assert.Equal("\"q", back["b"]);
             Assert.Throws<ArgumentException>(() => StringUtils.ConfigParams.Create("a=1;;b"));
             Assert.Throws<ArgumentException>(() => StringUtils.ConfigParams.Create("=x"));
 

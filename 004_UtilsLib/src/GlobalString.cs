@@ -221,9 +221,8 @@ namespace UtilsLib
         if (end < 0) end = value.Length;
         int n = start + 2; // advance from [$
         while (n < end && char.IsWhiteSpace(value[n])) n++;
-        // value[n] is read without checking n < end, so "[$]" or "[$" at the very end of the
-        // string indexes at or past the close brace.
-        if (char.IsLetter(value[n]))
+        // An empty placeholder, such as "[$]" or "[$ " at the end of the string, gives nothing.
+        if (n < end && char.IsLetter(value[n]))
         {
           int i = n;
           while (i < end && char.IsLetterOrDigit(value[i])) i++;

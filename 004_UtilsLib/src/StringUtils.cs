@@ -402,9 +402,9 @@ namespace UtilsLib
           if (this.TryGetValue(GetKey(param), out value))
           {
             if (sep) sep = false; else sb.Append(';');
-            // The value is quoted only when it contains '"' after its first character, and
-            // embedded quotes are doubled.
-            if (value.IndexOf('"') > 0) // already quoted
+            // The value is quoted when it holds '"' or the ';' separator, and embedded quotes
+            // are doubled.
+            if (value.IndexOfAny(new[] { '"', ';' }) >= 0)
               sb.AppendFormat("{0}=\"{1}\"", param, value.Replace("\"", "\"\""));
             else
               sb.AppendFormat("{0}={1}", param, value);
@@ -458,6 +458,8 @@ namespace UtilsLib
       while (i < value.Length)
       {
         while (i < value.Length && char.IsWhiteSpace(value[i])) i++;
+        // Trailing whitespace after the last ';' ends the string.
+        if (i >= value.Length) break;
         b.Clear();
         while (i < value.Length && ";=".IndexOf(value[i]) < 0) b.Append(value[i++]);
         string ident = b.ToString().Trim();
@@ -488,8 +490,8 @@ namespace UtilsLib
                   }
                   else
                   {
-                    // This also skips the character after the closing quote, which is expected to
-                    // be the ';' separator.
+                    // This also skips spaces after the closing quote and the ';' separator.
+                    while (i < value.Length && char.IsWhiteSpace(value[i])) i++;
                     i++;
                     break;
                   }

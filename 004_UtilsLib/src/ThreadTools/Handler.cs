@@ -167,7 +167,7 @@ namespace UtilsLib.ThreadTools
             NotChange = 0,
             ChangeObject = 1,
             ChangeTime = 1 << 12,
-            Dequeue = 1 << 12
+            Dequeue = 1 << 13
         }
 
         private void changeMsg(Message msg, MessageChangeMode mode, object param)
@@ -489,7 +489,7 @@ namespace UtilsLib.ThreadTools
 
         /// <summary>
         /// Blocks until the message has run and returns its result. The result is null if the
-        /// action threw and ExceptionEvent handled it. temp is a second pooled message used only as
+        /// action threw and ExceptionEvent handled it, or if Remove took the message. temp is a second pooled message used only as
         /// the monitor and the result slot. It is locked before send, so DoMessage's lock and Pulse
         /// on it cannot happen before Monitor.Wait releases it. The same pattern holds for every
         /// Invoke overload below. None of them may be called from code that is running this
@@ -742,6 +742,22 @@ namespace UtilsLib.ThreadTools
         #region Message removing
 
         /// <summary>
+        /// Recycles a removed message; an Invoke caller waiting for it gets a null result.
+        /// </summary>
+        private void recycleRemoved(Message msg)
+        {
+            Message msg_result = msg.Result;
+            if (msg_result != null)
+            {
+                lock (msg_result)
+                {
+                    Monitor.Pulse(msg_result);
+                }
+            }
+            pool.Recycle(msg);
+        }
+
+        /// <summary>
         /// Removes and recycles every pending message with this What, from both lists. Messages
         /// created without a what have What 0, so Remove(0) also removes action-only messages.
         /// </summary>
@@ -756,7 +772,7 @@ namespace UtilsLib.ThreadTools
                 {
                     msg = msg_prev;
                     msg_prev = msg_prev.Next;
-                    pool.Recycle(msg);
+                    recycleRemoved(msg);
                 }
                 firstMessage = msg_prev;
                 if (msg_prev == null)
@@ -780,7 +796,7 @@ namespace UtilsLib.ThreadTools
                                 // When the unlinked node was the tail, lastMessage moves back to
                                 // its predecessor.
                                 if (msg_prev.Next == null) lastMessage = msg_prev;
-                                pool.Recycle(msg);
+                                recycleRemoved(msg);
                             }
                             else
                             {
@@ -797,7 +813,7 @@ namespace UtilsLib.ThreadTools
                     {
                         msg = msg_prev;
                         msg_prev = msg_prev.Next;
-                        pool.Recycle(msg);
+                        recycleRemoved(msg);
                     }
                     // The earliest due time changes only when head messages were removed, and then
                     // the wait is aimed at the new head. If the timed list becomes empty,
@@ -817,7 +833,7 @@ namespace UtilsLib.ThreadTools
                             {
                                 msg = msg_prev.Next;
                                 msg_prev.Next = msg_prev.Next.Next;
-                                pool.Recycle(msg);
+                                recycleRemoved(msg);
                             }
                             else
                             {
@@ -845,7 +861,7 @@ namespace UtilsLib.ThreadTools
                 {
                     msg = msg_prev;
                     msg_prev = msg_prev.Next;
-                    pool.Recycle(msg);
+                    recycleRemoved(msg);
                 }
                 firstMessage = msg_prev;
                 if (msg_prev == null)
@@ -867,7 +883,7 @@ namespace UtilsLib.ThreadTools
                                 msg = msg_prev.Next;
                                 msg_prev.Next = msg_prev.Next.Next;
                                 if (msg_prev.Next == null) lastMessage = msg_prev;
-                                pool.Recycle(msg);
+                                recycleRemoved(msg);
                             }
                             else
                             {
@@ -884,7 +900,7 @@ namespace UtilsLib.ThreadTools
                     {
                         msg = msg_prev;
                         msg_prev = msg_prev.Next;
-                        pool.Recycle(msg);
+                        recycleRemoved(msg);
                     }
                     if (msg_prev != firstTimeMessage)
                     {
@@ -899,7 +915,7 @@ namespace UtilsLib.ThreadTools
                             {
                                 msg = msg_prev.Next;
                                 msg_prev.Next = msg_prev.Next.Next;
-                                pool.Recycle(msg);
+                                recycleRemoved(msg);
                             }
                             else
                             {
