@@ -114,14 +114,21 @@ namespace FacWiegConfigurator
                         {
                             var info = usbDevice.OpenSubKey(device);
                             var deviceParams = info.OpenSubKey("Device Parameters");
-                            // Every instance of a matching device is assumed to have a "Device
-                            // Parameters" key with a PortName value; a missing key throws here and
-                            // ends the whole search.
-                            portNames.Add((string)deviceParams.GetValue("PortName"));
+                            // An instance without a "Device Parameters" key names no port and is
+                            // passed over.
+                            if (deviceParams != null)
+                            {
+                                portNames.Add((string)deviceParams.GetValue("PortName"));
+                                deviceParams.Dispose();
+                            }
+                            info.Dispose();
                         }
+                        usbDevice.Dispose();
                     }
                 }
+                devType.Dispose();
             }
+            usbEnum.Dispose();
 
             var comPorts = new List<string>(SerialPort.GetPortNames());
 

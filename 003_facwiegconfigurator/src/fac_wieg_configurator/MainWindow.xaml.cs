@@ -545,9 +545,9 @@ namespace fac_wieg_configurator
                         break;
                 }
 
-                // A remainder of 0, such as 400000, wraps to 0xFFFFFFFF because the arithmetic is
-                // unsigned.
-                dataIndex = ((data % 100000) & 0xFFFF) - 1;
+                // The 1-based address becomes a 16-bit index, so 465536 gives 65535. A remainder of
+                // 0, such as 400000, wraps to 0xFFFF.
+                dataIndex = ((data % 100000) - 1) & 0xFFFF;
             }
 
         }
@@ -676,7 +676,8 @@ namespace fac_wieg_configurator
                     updateConfigChanged();
 
                     // Polling starts only after a successful connect, so stateResult always sees a
-                    // connected session.
+                    // connected session; its first poll is the new session's baseline.
+                    lastState = null;
                     Comm.StartStatePooling(stateResult);
                 }
             }
