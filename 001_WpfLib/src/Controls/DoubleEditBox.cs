@@ -74,11 +74,11 @@ namespace WpfLib.Controls
             return UtilsLib.Lib.Sat(value,MinValue,MaxValue);
         } set {double val=UtilsLib.Lib.Sat(value,MinValue,MaxValue);Text=SetValueFormat!=null ? val.ToString(SetValueFormat) : val.ToString();}}
 
-        Int32 MaxValue_;
+        Double MaxValue_;
         /// <summary>
         /// Changing a bound reapplies Value, so the current text is clamped at once.
         /// </summary>
-        public Int32 MaxValue {get{return MaxValue_;} set{MaxValue_=value;Value=Value;}}
+        public Double MaxValue {get{return MaxValue_;} set{MaxValue_=value;Value=Value;}}
 
         Double MinValue_;
         public Double MinValue {get{return MinValue_;} set{MinValue_=value;Value=Value;}}

@@ -44,7 +44,8 @@ namespace WpfLib.Dialog
         {
             get
             {
-                return message.Text;
+                // Like the setter, the getter may run on a worker thread.
+                return Dispatcher.CheckAccess() ? message.Text : Dispatcher.Invoke(() => message.Text);
             }
             set
             {
