@@ -48,12 +48,12 @@ namespace Tests
                 Assert.Null(response);
                 Assert.Equal(2, device.Requests);
             }
-            // An error reply where info was asked for.
+            // An error reply where info was asked for gives the module's error code.
             using (var device = new Responder(r => Device.Frame(0xF0, 5)))
             using (var protocol = Connect(device.Config))
             {
                 DeviceA3A4.CmdInfoData info;
-                Assert.Equal(0x100, DeviceA3A4.CmdInfo(protocol, new DeviceA3A4.CmdInfoData(0, 1, 2, 0), out info));
+                Assert.Equal(0x105, DeviceA3A4.CmdInfo(protocol, new DeviceA3A4.CmdInfoData(0, 1, 2, 0), out info));
             }
             using (var device = new Responder(r => null))
             using (var protocol = Connect(device.Config))

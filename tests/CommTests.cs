@@ -30,6 +30,15 @@ namespace Tests
             Assert.Equal(0xA1u, CRC.CreateCRC8_MAXIM().BufferChecksum(data));
             Assert.Equal(0xA1u, CRC.CreateCRC8_DALLAS().BufferChecksum(data));
             Assert.Equal(0xCBF43926u, CRC.CreateCRC32().BufferChecksum(data));
+            // The running form, byte-wise and buffer-wise, gives the one-shot checksum.
+            foreach (CRC crc in new[] { CRC.CreateMODBUS(), CRC.CreateCRC8(), CRC.CreateCRC8_MAXIM(), CRC.CreateCRC32() })
+            {
+                crc.Reset();
+                foreach (byte b in data) crc.Update(b);
+                Assert.Equal(crc.BufferChecksum(data), crc.Value);
+                crc.Reset();
+                Assert.Equal(crc.BufferChecksum(data), crc.Update(data));
+            }
         }
     
         internal static int FreePort()

@@ -61,7 +61,13 @@ namespace Tests
 
             var store = new XmlStore(typeof(StoredItem), "urn:test", xsd);
             store.Store(file, new StoredItem { Name = "probe", Count = 3 });
-            var loaded = (StoredItem)store.Load(file);
+            StoredItem loaded;
+            // Another reader holding the file open does not stop loading or validating it.
+            using (File.OpenRead(file))
+            {
+                loaded = (StoredItem)store.Load(file);
+                Assert.True(new XmlValidator(file, xsd, "urn:test").Valid);
+            }
             Assert.Equal("probe", loaded.Name);
             Assert.Equal(3, loaded.Count);
             string text = store.ObjectToString(loaded);

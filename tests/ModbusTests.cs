@@ -164,11 +164,22 @@ namespace Tests
                 Assert.Null(master.ReadHoldingRegister(7, 0, 1));
                 master.Dispose();
             }
-            using (var device = new Responder(f => { byte[] r = Tcp(slave, f); r[1]++; return r; }))
+            bool late = false;
+            using (var device = new Responder(f =>
+            {
+                byte[] r = Tcp(slave, f);
+                if (!late) { r[1]++; return r; }
+                // A late reply to an earlier request comes before the reply to this one.
+                byte[] stale = (byte[])r.Clone();
+                stale[1]--;
+                return stale.Concat(r).ToArray();
+            }))
             {
                 var master = new ModbusTCPMasterProtocol("host=127.0.0.1;port=" + device.Port);
                 Assert.True(master.Connect());
                 Assert.Null(master.ReadHoldingRegister(7, 0, 1));
+                late = true;
+                Assert.NotNull(master.ReadHoldingRegister(7, 0, 1));
                 master.Dispose();
             }
         }

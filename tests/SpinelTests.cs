@@ -103,6 +103,17 @@ namespace Tests
                 Assert.Equal(0, DeviceSpinel.GetStatus(spinel, 0x31, out status));
                 Assert.Equal(7, status);
             }
+
+            // Without a packet handler the end of the stream still disconnects.
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var alone = new SpinelProtocol("provider=TCP_CLIENT;host=127.0.0.1;port=" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port);
+            Assert.True(alone.Communication.Connect());
+            alone.AsyncReceive = true;
+            listener.AcceptTcpClient().Close();
+            listener.Stop();
+            for (int i = 0; i < 100 && alone.Communication.IsConnected; i++) System.Threading.Thread.Sleep(50);
+            Assert.False(alone.Communication.IsConnected);
         }
 
         [Fact]
@@ -121,6 +132,10 @@ namespace Tests
                 Assert.Equal(0, spinel.MasterSendAndReceive('1', "?T", out response));
                 Assert.Equal("*B1?T\r", requests[0]);
                 Assert.Equal("10OK\r", response);
+                // In async mode an ASCII reply, whose seventh byte is text, still goes to the sender.
+                spinel.AsyncReceive = true;
+                Assert.Equal(0, spinel.MasterSendAndReceive('1', "?T", out response));
+                Assert.Equal("10OK\r", response);
                 Assert.Equal(-1, spinel.MasterSendAndReceive(SpinelProtocol.Address_Broadcast, "X", out response));
             }
         }
@@ -137,7 +152,7 @@ namespace Tests
                     case 0xF4: return Reply(r, 0, 5);
                     case 0xF2: return Reply(r, 0, 1, 2, 3);
                     case DeviceSpinel.INST_GET_DIGITAL_INPUTS: return Reply(r, 0, 0x01, 0x80);
-                    case PapagoSpinel.INST_GET_OUTPUT: return Reply(r, 0, 1);
+                    case PapagoSpinel.INST_GET_OUTPUT when r[4] == 0x31: return Reply(r, 0, 1);
                     case PapagoSpinel.INST_GET_COUNTER:
                         return Reply(r, 0, new byte[] { 0x00, 2, 0x01, 1, 0x03, 0, 0, 1, 0, 0x06 }.Concat(Encoding.ASCII.GetBytes("kWh       ")).ToArray());
                     case 0x58 when r[4] == 0x31:
@@ -185,6 +200,8 @@ namespace Tests
                 bool state;
                 Assert.Equal(0, papago.GetOutput(1, out state));
                 Assert.True(state);
+                // A reply without the state byte is an error.
+                Assert.Equal(3, PapagoSpinel.GetOutput(spinel, 0x34, 1, out state));
                 PapagoSpinel.Counter[] counters;
                 Assert.Equal(0, papago.GetCounter(2, out counters));
                 Assert.Equal(2, counters[0].Channel);

@@ -103,7 +103,7 @@ namespace AppLib.Lib.Comm
         private int _ReadTimeout = 1000;
         /// <summary>
         /// Changing the timeout pushes both read and write values to the driver at once; only a
-        /// changed value triggers the call.
+        /// changed value triggers the call. While no device is open it is stored for Connect.
         /// </summary>
         public int ReadTimeout
         {
@@ -113,7 +113,7 @@ namespace AppLib.Lib.Comm
                 if (_ReadTimeout != value)
                 {
                     _ReadTimeout = value;
-                    FtdiException.StateTest(FT_SetTimeouts(FtdiHandle, (uint)_ReadTimeout, (uint)_WriteTimeout));
+                    if (FtdiHandle != IntPtr.Zero) FtdiException.StateTest(FT_SetTimeouts(FtdiHandle, (uint)_ReadTimeout, (uint)_WriteTimeout));
                 }
             }
         }
@@ -127,7 +127,7 @@ namespace AppLib.Lib.Comm
                 if (_WriteTimeout != value)
                 {
                     _WriteTimeout = value;
-                    FtdiException.StateTest(FT_SetTimeouts(FtdiHandle, (uint)_ReadTimeout, (uint)_WriteTimeout));
+                    if (FtdiHandle != IntPtr.Zero) FtdiException.StateTest(FT_SetTimeouts(FtdiHandle, (uint)_ReadTimeout, (uint)_WriteTimeout));
                 }
             }
         }
@@ -343,7 +343,8 @@ namespace AppLib.Lib.Comm
             else
             {
                 FtdiException.StateTest(FT_Read(FtdiHandle, FirstChar, 1, ref rxCnt));
-                if (Ready > 0)
+                // The queue is read on only when the blocking read got a byte.
+                if (rxCnt != 0 && Ready > 0)
                 {
                     FtdiException.StateTest(FT_Read(FtdiHandle, ReceiveBuffer, (uint)Math.Min(ReceiveBuffer.Length, Ready), ref rxCnt));
                     if (rxCnt != 0)
@@ -564,14 +565,15 @@ namespace AppLib.Lib.Comm
                                             // reported only once.
                                             uint changed = ModemStat ^ ComparePinState;
                                             ComparePinState = ModemStat;
-                                            if ((changed & 0x10) != 0) pinChange |= SerialPinChange.Break;
+                                            if ((ModemStat & 0x1000) != 0) pinChange |= SerialPinChange.Break;
 
-                                            // Error flags come from the current status, not from
-                                            // the changed bits, so a condition is reported on
-                                            // every notification while it persists.
-                                            if ((ModemStat & 0x08) != 0) error |= SerialError.Frame;
-                                            if ((ModemStat & 0x02) != 0) error |= SerialError.RXOver;
-                                            if ((ModemStat & 0x04) != 0) error |= SerialError.RXParity;
+                                            // Break and the error flags come from the line-status
+                                            // byte (bits 8-15) of the current status, not from the
+                                            // changed bits, so a condition is reported on every
+                                            // notification while it persists.
+                                            if ((ModemStat & 0x0800) != 0) error |= SerialError.Frame;
+                                            if ((ModemStat & 0x0200) != 0) error |= SerialError.RXOver;
+                                            if ((ModemStat & 0x0400) != 0) error |= SerialError.RXParity;
 
                                             if ((changed & 0x10) != 0) pinChange |= SerialPinChange.CtsChanged;
                                             if ((changed & 0x80) != 0) pinChange |= SerialPinChange.CDChanged;
@@ -615,6 +617,8 @@ namespace AppLib.Lib.Comm
                 AsyncEventHandle.Set();
                 if(!AsyncTask.Wait(2000)) Log.Write(LogType.Error, "CommFtdi.Dispose() chyba pži ukončování asynchronní úlohy");
                 AsyncTask = null;
+                AsyncEventHandle.Dispose();
+                AsyncEventHandle = null;
             }
         }
 

@@ -199,7 +199,9 @@ namespace AppLib.Lib.Comm
 				if (CommPort.ReadTimeout != softTimeout) CommPort.ReadTimeout = softTimeout;
 				int pos = 0;
 
-				int read = CommPort.BaseStream.ReadByte();
+				int read;
+				// No byte within the timeout reads as nothing received.
+				try { read = CommPort.BaseStream.ReadByte(); } catch (TimeoutException) { read = -1; }
 				if (read >= 0) {
 					pos = 1;
 					_ReadBuffer[0] = (byte)read;
@@ -268,9 +270,9 @@ namespace AppLib.Lib.Comm
 			if (cfg_par.GetInt(NetUtils.cfgStopBits, out value)) CommPort.StopBits = value == 2 ? StopBits.Two : StopBits.One;
 			// RTS, DTR
 			bool value_bool;
-			// With hardware RTS handshake the driver controls the RTS line, and SerialPort rejects
-			// setting RtsEnable in that mode.
-			if (CommPort.Handshake != Handshake.RequestToSend) {
+			// With hardware RTS handshake, alone or with XOn/XOff, the driver controls the RTS line,
+			// and SerialPort rejects setting RtsEnable in those modes.
+			if (CommPort.Handshake != Handshake.RequestToSend && CommPort.Handshake != Handshake.RequestToSendXOnXOff) {
 				if (cfg_par.GetBool(NetUtils.cfgRts, out value_bool)) CommPort.RtsEnable = value_bool; else CommPort.RtsEnable = true; 
 			}
 			if (cfg_par.GetBool(NetUtils.cfgDtr, out value_bool)) CommPort.DtrEnable = value_bool; else CommPort.DtrEnable = true; 
@@ -493,6 +495,9 @@ namespace AppLib.Lib.Comm
 					CommPort.ErrorReceived -= CommPort_ErrorReceived;
 				}
 				else {
+					// Removed first, so a change from one handler to another subscribes once.
+					CommPort.PinChanged -= CommPort_PinChanged;
+					CommPort.ErrorReceived -= CommPort_ErrorReceived;
 					CommPort.PinChanged += CommPort_PinChanged;
 					CommPort.ErrorReceived += CommPort_ErrorReceived;
 				}

@@ -54,13 +54,16 @@ namespace AppLib.Lib.Comm {
 		//-------------------------------------------
 		public bool Close() {
 			bool rslt = true;
-			Socket s = CommSocket;
-			if (s != null) {
-				CommSocket = null;
-				IsConnected_ = false;
-				try { s.Shutdown(SocketShutdown.Both); } catch { rslt = false;	}
-				try { s.Close(); }	catch { rslt = false;   }
-				try { s.Dispose(); }catch{}
+			// The lock keeps CommSocket from going null inside the receive callback's locked use.
+			lock (this) {
+				Socket s = CommSocket;
+				if (s != null) {
+					CommSocket = null;
+					IsConnected_ = false;
+					try { s.Shutdown(SocketShutdown.Both); } catch { rslt = false;	}
+					try { s.Close(); }	catch { rslt = false;   }
+					try { s.Dispose(); }catch{}
+				}
 			}
 			return rslt;
 		}
@@ -286,15 +289,16 @@ namespace AppLib.Lib.Comm {
         public bool AsyncReceive { 
             get { return AsyncReceive_; }
             set {
-                AsyncReceive_ = value;
                 if (value) {
                     if (!AsyncDriver) throw new NotSupportedException("Asynchronní driver zakázán!");
+                    AsyncReceive_ = value;
                     StartAsyncReceive();
                 }
                 else {
                     // Switching back to blocking mode is refused while connected because a posted
                     // BeginReceive would still be consuming data.
                     if (IsConnected) throw new InvalidOperationException("Vlastnost AsyncReceive nemůže být nastavena na false v době kdy je aktivní asynchronní příjem");
+                    AsyncReceive_ = value;
                 }
             }
         }
@@ -747,7 +751,8 @@ namespace AppLib.Lib.Comm {
 						var pprovider = Provider;
 						if (pprovider != null) {
 							// With no timeouts configured, each poll waits 2 s; a receive
-							// exception ends the inner loop and the task waits for reconnection.
+							// exception ends the inner loop, and the task waits a second before
+							// polling again.
 							var rto = 2.0;
 							var tmo = pprovider.Timeouts;
 							if (tmo != null)
@@ -760,7 +765,10 @@ namespace AppLib.Lib.Comm {
 						}
 					}
 				}
-				catch (Exception) {
+				catch (Exception exc) {
+					// A failing provider is logged and polled again only after a pause.
+					Log.Write(exc);
+					lock (ReceiveTask) { System.Threading.Monitor.Wait(ReceiveTask, 1000); }
 				}
 
 			}

@@ -250,7 +250,7 @@ namespace AppLib.Lib.Comm
 		/// </summary>
 		public uint Update(byte data)
 		{
-			CrcState = ((CrcState << 8) ^ CrcTab[((int)(CrcState >> 8) ^ CrcBitrev[(int)data]) & 0xff]);
+			CrcState = ((CrcState << 8) ^ CrcTab[((int)(CrcState >> (CrcWidth - 8)) ^ CrcBitrev[(int)data]) & 0xff]) & CrcMask;
 			return Result(CrcState);
 		}
 
@@ -259,7 +259,7 @@ namespace AppLib.Lib.Comm
 			uint crc = CrcState;
 			while (length > 0)
 			{
-				crc = ((crc << 8) ^ CrcTab[(int)((crc >> 8) ^ CrcBitrev[data[offset++]]) & 0xff]);
+				crc = ((crc << 8) ^ CrcTab[(int)((crc >> (CrcWidth - 8)) ^ CrcBitrev[data[offset++]]) & 0xff]) & CrcMask;
 				length--;
 			}
 			CrcState = crc;

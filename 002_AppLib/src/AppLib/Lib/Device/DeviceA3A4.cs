@@ -54,8 +54,9 @@ namespace AppLib.Lib.Device
 		//Zkontrolujeme, budliže cosi nepřišlo
 		if (res == 0)
 		{
-			// resp[3] holds the reply command byte; responseCmd -1 accepts any command.
-			if (!((responseCmd == -1) || (responseCmd == resp[3])))
+			// resp[3] holds the reply command byte; responseCmd -1 accepts any command, and an error
+			// reply is always let through to report its code.
+			if (!((responseCmd == -1) || (responseCmd == resp[3]) || ((resp[3] & ~CMD_RESPONSE_MASK) == CMD_ERROR)))
 			{
 				res = 0x100;
 			}

@@ -67,7 +67,8 @@ namespace AppLib.Lib.Device
       ret = spinel.MasterSendAndReceive(addr, (byte)INST_GET_OUTPUT,null, out resp);
       if (ret == 0)
       {
-        if (!(resp.Length < 8))
+        // The state byte follows the 7 header bytes and comes before the checksum and end byte.
+        if (!(resp.Length < 10))
         {
           state = resp[7] != 0;
         }

@@ -251,8 +251,8 @@ namespace AppLib.Lib.Device
             rslt = spinel.MasterSendAndReceive(addr, INST_SERIAL_NUMBER, null, out param);
             if (rslt == 0)
             {
-                // A reply shorter than 17 bytes still returns the success code, but info keeps its
-                // zero defaults.
+                // A reply shorter than 17 bytes returns 3, as PapagoSpinel.GetOutput does, and info
+                // keeps its zero defaults.
                 if (param.Length >= 17)
                 {
                     ByteBuffer buff = new ByteBuffer(param, true);
@@ -261,6 +261,7 @@ namespace AppLib.Lib.Device
                     info.SerialNumber = buff.Read_UInt16();
                     info.Date = buff.Read_UInt32();
                 }
+                else rslt = 3;
             }
             return rslt;
         }

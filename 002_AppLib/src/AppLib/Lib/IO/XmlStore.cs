@@ -22,8 +22,8 @@ namespace AppLib.Lib.IO
 
 
     /// <summary>
-    /// These lists are never cleared, so entries from earlier loads stay and make NoError false for
-    /// later loads on the same instance.
+    /// These lists are cleared before each Load or ArrayToObject, so they hold the last document's
+    /// findings.
     /// </summary>
     public List<XmlAttributeEventArgs> UknAttr = new List<XmlAttributeEventArgs>();
     public List<XmlElementEventArgs> UknElement = new List<XmlElementEventArgs>();
@@ -121,8 +121,6 @@ namespace AppLib.Lib.IO
 
         if (UknAttr.Count() > 0)
         {
-          sb.Append("Neznámé atributy: ");
-
           sb.Append(WpfLib.Lib.LStr("Nezname atributy"));
           sb.Append(": ");
           foreach (var a in UknAttr)
@@ -211,6 +209,7 @@ namespace AppLib.Lib.IO
             try
             {
               // Deserializes from the raw stream; the StreamReader wrapping it is never read from.
+              UknAttr.Clear(); UknElement.Clear(); UknNode.Clear(); UnrefObject.Clear();
               obj = Deserialize(ms);
             }
             catch(Exception e)
@@ -268,12 +267,13 @@ namespace AppLib.Lib.IO
       }
       else
       {
-        using (FileStream fs = new FileStream(path, FileMode.Open))
+        using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
         {
           using (StreamReader sr = new StreamReader(fs))
           {
             try
             {
+              UknAttr.Clear(); UknElement.Clear(); UknNode.Clear(); UnrefObject.Clear();
               obj = Deserialize(fs);
             }
             catch (Exception e)

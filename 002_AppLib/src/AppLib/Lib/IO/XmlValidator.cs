@@ -22,7 +22,7 @@ namespace AppLib.Lib.IO
       // Add the schema to the collection.
       sc.Add(xsd_namespace, xsd_file);
 
-      using (FileStream fs = new FileStream(xml_file, FileMode.Open))
+      using (FileStream fs = new FileStream(xml_file, FileMode.Open, FileAccess.Read))
       {
         Validate(fs, sc);
       }

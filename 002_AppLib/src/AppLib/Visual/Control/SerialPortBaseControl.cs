@@ -167,7 +167,8 @@ namespace AppLib.Visual.Control
             // GetPortNames are still listed.
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity WHERE Caption like '%(COM%'"))
               {
-              List<ManagementBaseObject> res = searcher.Get().Cast<ManagementBaseObject>().ToList();
+              ManagementObjectCollection found = searcher.Get();
+              List<ManagementBaseObject> res = found.Cast<ManagementBaseObject>().ToList();
               foreach (ManagementBaseObject o in res)
                 {
                 string s = o["Caption"].ToString();
@@ -187,6 +188,9 @@ namespace AppLib.Visual.Control
                     }
                   }
                 }
+              // The query's objects hold COM resources until disposed.
+              res.ForEach(o => o.Dispose());
+              found.Dispose();
               }
             }
           catch { }

@@ -1162,7 +1162,10 @@ namespace AppLib.Lib.Protocol.Modbus
 
               ReceiveBuffer.Remove( 0, body_len + 6 );
 
-              return irob;
+              // a frame of another transaction (a late reply) is dropped and reading goes on
+              if( !bad )
+                return irob;
+              continue;
             }
           }
 

@@ -438,6 +438,8 @@ namespace AppLib.Lib.Protocol.Spinel {
 							ResponseQueue = new Queue<byte[]>(8);
 						else
 							ResponseQueue.Clear();
+						// A packet left by a blocking exchange must not prefix the first async one.
+						RecBuffer.Clear();
 						if (AsyncStopwatch == null) {
 							AsyncStopwatch = new Stopwatch();
 						}
@@ -465,7 +467,7 @@ namespace AppLib.Lib.Protocol.Spinel {
 		void AsyncReceiveHandler(byte[] buffer, int count, object state) {
 			if (commDetailLog) Log.Write(LogType.Detail, "AsyncReceiveHandler: " + StringUtils.ToHexadecimalString(buffer, ' ', count));
 			if (buffer == null || count == 0) {
-				AsynchronousPacketEvent(null, state);
+				AsynchronousPacketEvent?.Invoke(null, state);
 			}
 			else {
 				// 残データの確認
@@ -486,9 +488,9 @@ namespace AppLib.Lib.Protocol.Spinel {
 						byte[] final_packet = packet.ToArray();
 						// Instruction codes up to 8 are replies to our own commands and go to the
 						// waiting sender. Higher codes, such as the 12 to 15 auto-transmit codes,
-						// go to the asynchronous handler. ASCII packets shorter than 7 bytes are
-						// always queued.
-						if (final_packet.Length <= InstPosition || final_packet[InstPosition] <= ACK_RESPONSE_LIMIT) {
+						// go to the asynchronous handler. ASCII packets, which carry no
+						// instruction byte, are always queued.
+						if (final_packet.Length <= InstPosition || final_packet[FormatPosition] == FormatAsciiByte || final_packet[InstPosition] <= ACK_RESPONSE_LIMIT) {
 							lock (ResponseQueue) {
 								ResponseQueue.Enqueue(final_packet);
 								Monitor.Pulse(ResponseQueue);
