@@ -489,9 +489,9 @@ namespace UtilsLib.ThreadTools
 
         /// <summary>
         /// Blocks until the message has run and returns its result. The result is null if the
-        /// action threw and ExceptionEvent handled it, or if Remove took the message. temp is a second pooled message used only as
-        /// the monitor and the result slot. It is locked before send, so DoMessage's lock and Pulse
-        /// on it cannot happen before Monitor.Wait releases it. The same pattern holds for every
+        /// action threw and ExceptionEvent handled it, or if Remove took the message. temp is a
+        /// second pooled message used only as the monitor and the result slot. It is locked before
+        /// send, so DoMessage's lock and Pulse on it cannot happen before Monitor.Wait releases it. The same pattern holds for every
         /// Invoke overload below. None of them may be called from code that is running this
         /// handler's messages, because the wait would stop the processing that must pulse it.
         /// </summary>
