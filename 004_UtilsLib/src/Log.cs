@@ -280,7 +280,6 @@ namespace UtilsLib
           // The logging call site's stack comes first, then the exception's own stack trace.
           string stack_trace = Environment.StackTrace + "\r\n" + ex.StackTrace;
           int i = 0;
-          int sti = 0;
           if (LogShortStackTrace)
           {
             while (i < stack_trace.Length)
@@ -299,11 +298,8 @@ namespace UtilsLib
               i = ni + 2;
             }
           }
-          // sti is never changed, so the remaining text after the last "\r\n" is always appended.
-          if (sti == 0) // No line
-          {
-            sb.Append(stack_trace.Substring(i));
-          }
+          // The remaining text after the last "\r\n" is always appended.
+          sb.Append(stack_trace.Substring(i));
           Log.Write(LogType.Exception, sb.ToString());
         }
       }

@@ -1008,7 +1008,7 @@ namespace UtilsLib.ThreadTools
         {
             get
             {
-                int result = -1; // Infinite
+                int result = Timeout.Infinite;
                 lock (this)
                 {
                     if (firstTimeMessage != null) // Wait until the next message time

@@ -264,8 +264,8 @@ namespace UtilsLib.ThreadTools
             try
             {
                 if (Interlocked.Increment(ref waitCount) != 1) throw new Exception("The YieldThread allows only one waiting thread");
-                var now = (long)0;
-                if (timeout != -1) now = DateTime.Now.Ticks;
+                long now = 0;
+                if (timeout != Timeout.Infinite) now = DateTime.Now.Ticks;
                 for (var i = 0; i < yieldCount; ++i)
                 {
                     if (state) return;
@@ -279,11 +279,11 @@ namespace UtilsLib.ThreadTools
                 {
                     Thread.MemoryBarrier();
                     if (state) return;
-                    if (timeout != -1)
+                    if (timeout != Timeout.Infinite)
                     {
                         // Subtracts the time already spent yielding; Ticks divided by 10 000 gives
                         // milliseconds, e.g. 30 000 ticks spent leaves 97 of a 100 ms timeout.
-                        var delta = timeout - (int)((DateTime.Now.Ticks - now) / 10000);
+                        var delta = timeout - (int)((DateTime.Now.Ticks - now) / Handler.MILLISECOND_TICKS);
                         if (delta > 0) Monitor.Wait(lockObject, delta);
                     }
                     else Monitor.Wait(lockObject);
