@@ -86,7 +86,7 @@ namespace WpfLib.Controls
         {
             if (tBox.SelectionLength>0)
             {
-                bool rdy=false;
+                bool changed=false;
                 char c='\0';
                 // Deletes one character at a time. On a rejection, index moves past the kept
                 // character; on success it stays, because the following characters shift left.
@@ -99,7 +99,7 @@ namespace WpfLib.Controls
                     if ((ValidateEvent==null) || (ValidateEvent(ValidateEventType.Delete,tBox.SelectionStart,ref c,tBox.Text)))
                     {
                         tBox.SelectedText="";
-                        rdy=true;
+                        changed=true;
                     }
                     else
                     {
@@ -108,13 +108,13 @@ namespace WpfLib.Controls
                     count--;
                 }
                 // Raised only if at least one character was removed.
-                if ((rdy) && (ValidateEvent!=null)) ValidateEvent(ValidateEventType.EndOfChanges,0,ref c,tBox.Text);
+                if ((changed) && (ValidateEvent!=null)) ValidateEvent(ValidateEventType.EndOfChanges,0,ref c,tBox.Text);
             }
         }
 
         void InsertText(String text)
         {
-            bool rdy=false;
+            bool changed=false;
             char c='\0';
 
             // Each character is validated against the text as it stands, so length limits apply
@@ -130,11 +130,11 @@ namespace WpfLib.Controls
                     tBox.SelectedText=new String(ch,1);
                     tBox.SelectionStart++;
                     tBox.SelectionLength=0;
-                    rdy=true;
+                    changed=true;
                 }
                 
             }
-            if ((rdy) && (ValidateEvent!=null)) ValidateEvent(ValidateEventType.EndOfChanges,0,ref c,tBox.Text);
+            if ((changed) && (ValidateEvent!=null)) ValidateEvent(ValidateEventType.EndOfChanges,0,ref c,tBox.Text);
         }
 
         private void tBox_PreviewTextInput(object sender, TextCompositionEventArgs e)

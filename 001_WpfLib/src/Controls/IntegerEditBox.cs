@@ -93,11 +93,11 @@ namespace WpfLib.Controls
 
         public String SetValueFormat { get; set; }
 
-        private void UpDownBox_UpDownClick(object sender, int index)
+        private void UpDownBox_UpDownClick(object sender, int count)
         {
-            // index can exceed ±1 when several timer ticks are merged into one event; the Value
+            // count can exceed ±1 when several timer ticks are merged into one event; the Value
             // setter clamps the result.
-            Value += index;
+            Value += count;
         }
     }
 }

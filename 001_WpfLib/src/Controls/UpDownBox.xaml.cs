@@ -33,7 +33,7 @@ namespace WpfLib.Controls
         int upDownStep=0;
         int upDownCount=0;
 
-        public delegate void UpDownClickEvent(Object sender,int index);
+        public delegate void UpDownClickEvent(Object sender,int count);
         public event UpDownClickEvent UpDownClick;
 
         private void doEvent(int count)
@@ -63,8 +63,8 @@ namespace WpfLib.Controls
 
         private void btnMouseUp(object sender, MouseButtonEventArgs e)
         {
-            // -1 stops the timer, but ticks already queued may still be delivered.
-            timer.Change(-1,-1);
+            // Stopping the timer leaves ticks that are already queued to be delivered.
+            timer.Change(Timeout.Infinite,Timeout.Infinite);
             Mouse.Capture(null);
         }
 
@@ -96,13 +96,11 @@ namespace WpfLib.Controls
         public static readonly DependencyProperty DelayProperty =DependencyProperty.Register("Delay",typeof(int),typeof(UpDownBox),
             new UIPropertyMetadata(RepeatButton.DelayProperty.DefaultMetadata.DefaultValue,(o,e)=>
             {
-                UpDownBox box=(UpDownBox)o;
             }));
 
           public static readonly DependencyProperty IntervalProperty =DependencyProperty.Register("Interval",typeof(int),typeof(UpDownBox),
             new UIPropertyMetadata(RepeatButton.IntervalProperty.DefaultMetadata.DefaultValue,(o,e)=>
             {
-                UpDownBox box=(UpDownBox)o;
             }));
 
         public int Delay {get{return (int)GetValue(DelayProperty);} set{SetCurrentValue(DelayProperty,value);}}

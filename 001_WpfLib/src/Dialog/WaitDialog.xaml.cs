@@ -102,7 +102,7 @@ namespace WpfLib.Dialog
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            if (aborting_) Close();//NachtrÃ¤glicher Abbruch
+            if (aborting_) Close();//Nachträglicher Abbruch
             dialog_loaded = true;
             Lib.Window_RemoveSysmenu(this);        
         }
