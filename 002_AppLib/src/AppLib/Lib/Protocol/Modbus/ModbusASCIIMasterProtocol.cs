@@ -88,7 +88,7 @@ namespace AppLib.Lib.Protocol.Modbus {
 			}
 			else if (InputStatusOffset <= address && address <= InputStatusMax) {
 				ret = ModbusMasterProtocol.TableType.DiscreteInputContacts;
-				table_address = address = address - InputStatusOffset;
+				table_address = address - InputStatusOffset;
 			}
 			else if (InputRegisterOffset <= address && address <= InputRegisterMax) {
 				ret = ModbusMasterProtocol.TableType.AnalogInputRegisters;

@@ -312,7 +312,7 @@ namespace AppLib.Lib.Protocol.Modbus
       }
       #endregion
 
-      #region Privead
+      #region Private
       static int Sig = 1;
       #endregion
 
@@ -336,7 +336,7 @@ namespace AppLib.Lib.Protocol.Modbus
 
       public virtual byte[] Make_WriteMultipleCoils( int fc, int slave, int address, bool[] values )
       {
-        int Y = (7 + (int)values.Length) >> 3;
+        int Y = (7 + values.Length) >> 3;
         byte[] packet = new byte[7 + Y];
 
         packet[0] = (byte)slave;
@@ -554,12 +554,12 @@ namespace AppLib.Lib.Protocol.Modbus
         value = null;
 
         int table_addr;
-        TableType ouput = DecodeTable( address, out table_addr );
-        switch(ouput)
+        TableType table = DecodeTable( address, out table_addr );
+        switch(table)
         {
           case TableType.DiscreteInputContacts:
           case TableType.DiscreteOutputCoils:
-            fc = ouput == TableType.DiscreteOutputCoils ? ModbusMasterProtocol.fcReadCoilStatus : ModbusMasterProtocol.fcReadInputStatus;
+            fc = table == TableType.DiscreteOutputCoils ? ModbusMasterProtocol.fcReadCoilStatus : ModbusMasterProtocol.fcReadInputStatus;
             if(count <= MaxReadBits)
             {
               value = this.ReadBitStatus( fc, slave, table_addr, count );
@@ -589,7 +589,7 @@ namespace AppLib.Lib.Protocol.Modbus
             break;
           case TableType.AnalogInputRegisters:
           case TableType.AnalogOutputHoldingRegisters:
-            fc = ouput == TableType.AnalogInputRegisters ? ModbusMasterProtocol.fcReadInputRegister : ModbusMasterProtocol.fcReadHoldingRegister;
+            fc = table == TableType.AnalogInputRegisters ? ModbusMasterProtocol.fcReadInputRegister : ModbusMasterProtocol.fcReadHoldingRegister;
             if(count <= MaxReadRegisters)
             {
               ushort[] registers = this.ReadRegisterStatus( fc, slave, table_addr, count );
@@ -639,12 +639,12 @@ namespace AppLib.Lib.Protocol.Modbus
         value = null;
 
         int table_addr;
-        TableType ouput = DecodeTable( address, out table_addr );
-        switch(ouput)
+        TableType table = DecodeTable( address, out table_addr );
+        switch(table)
         {
           case TableType.AnalogInputRegisters:
           case TableType.AnalogOutputHoldingRegisters:
-            fc = ouput == TableType.AnalogInputRegisters ? ModbusMasterProtocol.fcReadInputRegister : ModbusMasterProtocol.fcReadHoldingRegister;
+            fc = table == TableType.AnalogInputRegisters ? ModbusMasterProtocol.fcReadInputRegister : ModbusMasterProtocol.fcReadHoldingRegister;
             if( count <= MaxReadRegisters )
             {
               value = this.ReadRegisterStatus( fc, slave, table_addr, count );
@@ -675,7 +675,7 @@ namespace AppLib.Lib.Protocol.Modbus
             break;
           case TableType.DiscreteInputContacts:
           case TableType.DiscreteOutputCoils:
-            fc = ouput == TableType.DiscreteOutputCoils ? ModbusMasterProtocol.fcReadCoilStatus : ModbusMasterProtocol.fcReadInputStatus;
+            fc = table == TableType.DiscreteOutputCoils ? ModbusMasterProtocol.fcReadCoilStatus : ModbusMasterProtocol.fcReadInputStatus;
             if( count <= MaxReadBits )
             {
               bool[] bits = this.ReadBitStatus( fc, slave, table_addr, count );
@@ -1046,7 +1046,7 @@ namespace AppLib.Lib.Protocol.Modbus
 
       public override byte[] Receive( int data_size )
       {
-        byte[] irob = null;
+        byte[] body = null;
         ReceiveBuffer.Clear();
 
         while( ReceiveBuffer.Count < (data_size + 2) )
@@ -1062,17 +1062,17 @@ namespace AppLib.Lib.Protocol.Modbus
         }
 
         if( ReceiveBuffer.Count < data_size + 2 )
-          return irob;
+          return body;
 
-        byte[] argh = ReceiveBuffer.GetInternalBuffer();
+        byte[] buffer = ReceiveBuffer.GetInternalBuffer();
 
-        uint chksum = Checksum.BufferChecksum( argh, 0, data_size );
+        uint chksum = Checksum.BufferChecksum( buffer, 0, data_size );
 
-        if( argh[data_size] == (byte)(chksum) && argh[data_size + 1] == (byte)(chksum>>8) )
+        if( buffer[data_size] == (byte)(chksum) && buffer[data_size + 1] == (byte)(chksum>>8) )
         {
-          irob = ReceiveBuffer.ToArray( 0, data_size );
+          body = ReceiveBuffer.ToArray( 0, data_size );
         }
-        return irob;
+        return body;
       }
 
       public override bool Transmit( byte[] command )
@@ -1158,13 +1158,13 @@ namespace AppLib.Lib.Protocol.Modbus
               if( ReceiveBuffer.Get_UInt16( 2 ) != 0 )
                 bad = true;
               // uloz body
-              byte[] irob = bad ? null : ReceiveBuffer.ToArray( 6, body_len ); 
+              byte[] body = bad ? null : ReceiveBuffer.ToArray( 6, body_len ); 
 
               ReceiveBuffer.Remove( 0, body_len + 6 );
 
               // a frame of another transaction (a late reply) is dropped and reading goes on
               if( !bad )
-                return irob;
+                return body;
               continue;
             }
           }
