@@ -17,6 +17,7 @@ namespace AppLib.Lib.Protocol.Spinel {
 		private const byte PrefixByte = (byte)'*';					//!< パケットの先頭バイト
 		private const byte FormatByte = (byte)'a';					//!< フォーマットバイト: バイナリ形式
 		private const byte FormatAsciiByte = (byte)'B';				//!< フォーマットバイト: ASCII形式
+		private const byte TerminatorByte = 0x0D;					//!< terminator byte (CR)
 																	// -------- アドレス定数
 		public const byte Address_Broadcast = 0xFF;                 //!< ブロードキャストアドレス
 		public const byte Address_Universal = 0xFE;					//!< ユニバーサルアドレス
@@ -210,9 +211,9 @@ namespace AppLib.Lib.Protocol.Spinel {
 			packet[5] = (byte)sig;
 			packet[6] = (byte)inst;
 			if (length > 0) Array.Copy(data, 0, packet, 7, data.Length);
-			// The terminator is the constant 13, the same 0x0D byte that ends an ASCII packet.
+			// The terminator is the same 0x0D byte that ends an ASCII packet.
 			// ReceiveAndCheckPacket rejects replies whose last byte differs.
-			packet[packet.Length - 1] = ACK_AUTO_TX_INPUT_CHNG;
+			packet[packet.Length - 1] = TerminatorByte;
 			SetChecksum(packet);
 			return packet;
 		}
@@ -269,7 +270,7 @@ namespace AppLib.Lib.Protocol.Spinel {
 			// ASCII形式の場合は \r (0x0D) が来るまで受け取り
 			if (RecBuffer.Count >= 2 && (RecBuffer[1] == FormatAsciiByte)) {
 				RecBuffer.Write(input);
-				if (input == 0x0D)
+				if (input == TerminatorByte)
 					final_packet = RecBuffer;
 			}
 			// Binary形式の場合は先頭＋パケットに記録された長さまで受信
@@ -402,7 +403,7 @@ namespace AppLib.Lib.Protocol.Spinel {
 							if (++sig_err_cnt < 5) need_restart = true;         // リトライ5回まで
 						}
 
-						if (packet[packet.Count - 1] != ACK_AUTO_TX_INPUT_CHNG)     // 終端チェック
+						if (packet[packet.Count - 1] != TerminatorByte)     // 終端チェック
 							packet_ok = false;
  
 						if (packet_ok) {                                        // OK のパケットを入力
@@ -584,7 +585,7 @@ namespace AppLib.Lib.Protocol.Spinel {
 						// The fourth byte, after "*", "B" and the address, must be a digit and
 						// becomes the ack code. Any other reply is retried.
 						if (Char.IsDigit(cc)) {							// 応答の先頭は数値
-							ack = (int)(cc - '0');						// ACK
+							ack = cc - '0';						// ACK
 							// The response text starts at index 2, the address character.
 							response = final_packet.Get_String(2, final_packet.Count, Encoding.ASCII);
 							break;
