@@ -58,7 +58,7 @@ namespace AppLib.Lib.Device
 			// reply is always let through to report its code.
 			if (!((responseCmd == -1) || (responseCmd == resp[3]) || ((resp[3] & ~CMD_RESPONSE_MASK) == CMD_ERROR)))
 			{
-				res = 0x100;
+				res = (int)ERR_CODE.ERR_RESPONSE_MASK;
 			}
 			else if ((resp[3] & ~CMD_RESPONSE_MASK) == CMD_ERROR)
 			{
@@ -118,11 +118,11 @@ namespace AppLib.Lib.Device
 			{
 				ByteBuffer bb = new ByteBuffer(32);
 
-				bb.Write((byte)CMD_INFO);
+				bb.Write(CMD_INFO);
 				// Protocol version and hardware variant are one byte each, as FromCmd reads them.
 				bb.Write((byte)ProtocolVersion);
-				bb.Write_BE((uint)ProductNumber);
-				bb.Write_BE((uint)Version);
+				bb.Write_BE(ProductNumber);
+				bb.Write_BE(Version);
 				bb.Write((byte)HwVariant);
 				
 				return bb.ToArray();

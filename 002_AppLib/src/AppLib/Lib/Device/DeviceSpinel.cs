@@ -72,7 +72,7 @@ namespace AppLib.Lib.Device
       {
         // In replies, data starts at offset 7 and the packet ends with 2 trailing bytes; here the
         // first data byte holds the count.
-        errors = 0xff & resp[7];
+        errors = 0xff & resp[SpinelProtocol.DataPosition];
       }
 
       return ret;
@@ -152,7 +152,7 @@ namespace AppLib.Lib.Device
       ret = spinel.MasterSendAndReceive(addr, (byte)INST_GET_STATUS, null, out resp);
       if (ret == 0)
       {
-        status = 0xff & resp[7];
+        status = 0xff & resp[SpinelProtocol.DataPosition];
       }
 
       return ret;
@@ -212,9 +212,9 @@ namespace AppLib.Lib.Device
       {
         // Data lies between the 7-byte header and the 2 trailing bytes, so for example a 20-byte
         // reply yields 11 bytes.
-        int len = resp.Length - 7 - 2;
+        int len = resp.Length - SpinelProtocol.DataPosition - SpinelProtocol.TailSize;
         data = new byte[len];
-        Array.Copy(resp, 7, data, 0, len);
+        Array.Copy(resp, SpinelProtocol.DataPosition, data, 0, len);
       }
       else
       {
@@ -289,7 +289,7 @@ namespace AppLib.Lib.Device
       // otherwise it is empty even when ret is 0.
       if ((ret == 0) && !(resp.Length < 9 + 3))
       {
-        info = System.Text.Encoding.ASCII.GetString(resp, 7, resp.Length - 7 - 2);
+        info = System.Text.Encoding.ASCII.GetString(resp, SpinelProtocol.DataPosition, resp.Length - SpinelProtocol.DataPosition - SpinelProtocol.TailSize);
       }
       else
       {
@@ -326,7 +326,7 @@ namespace AppLib.Lib.Device
       // resp is checked for null because it may be read even after a failed exchange.
       if (resp != null)
       {
-        int byte_count = resp.Length - 7 - 2;
+        int byte_count = resp.Length - SpinelProtocol.DataPosition - SpinelProtocol.TailSize;
         if ((ret == 0) && !(byte_count < 1))
         {
           // Index 0 is left unused so that inputs are numbered from 1; for example 2 data bytes
@@ -336,7 +336,7 @@ namespace AppLib.Lib.Device
 
           // Bytes are taken from last to first and bits from LSB up, so input 1 is bit 0 of the
           // last data byte.
-          for (int j_byte = 7 + byte_count - 1; j_byte >= 7; j_byte--)
+          for (int j_byte = SpinelProtocol.DataPosition + byte_count - 1; j_byte >= SpinelProtocol.DataPosition; j_byte--)
           {
             for (int j_bit = 0; j_bit < 8; j_bit++)
               inputs[i++] = (resp[j_byte] & (1 << j_bit)) != 0;

@@ -70,12 +70,12 @@ namespace AppLib.Lib.Device
         // The state byte follows the 7 header bytes and comes before the checksum and end byte.
         if (!(resp.Length < 10))
         {
-          state = resp[7] != 0;
+          state = resp[SpinelProtocol.DataPosition] != 0;
         }
         else
         {
-          // Returns 3 for a reply with no data byte.
-          ret = 3;
+          // Returns ACK_INVALID_DATA for a reply with no data byte.
+          ret = SpinelProtocol.ACK_INVALID_DATA;
         }
       }
 
@@ -116,22 +116,22 @@ namespace AppLib.Lib.Device
       List<Counter> count_arr = new List<Counter>(6);
 
       ByteBuffer bb = new ByteBuffer(msg, true);
-      bb.ReadIndex = 7;
+      bb.ReadIndex = SpinelProtocol.DataPosition;
 
       Counter c = null;
       // Removes the 2 trailing packet bytes so they are not parsed as records.
-      bb.DecreaseSize(2);
+      bb.DecreaseSize(SpinelProtocol.TailSize);
 
       try
       {
         // At least a tag and a one-byte value must remain; longer fields check their own length.
         while (bb.Available >= 2)
         {
-          var cisLoc = bb.Read_Byte();
+          var tag = bb.Read_Byte();
           // A field tag before the first channel tag has no counter to fill in.
-          if ((cisLoc != 0) && (c == null)) throw new Exception();
+          if ((tag != 0) && (c == null)) throw new Exception();
 
-          switch (cisLoc)
+          switch (tag)
           {
             case 0x00:
               c = new Counter();
@@ -188,8 +188,8 @@ namespace AppLib.Lib.Device
         counts_array = DecodeCounterMessage(resp);
         if (counts_array == null)
         {
-          // Returns 3 when the counter reply cannot be decoded.
-          ret = 3;
+          // Returns ACK_INVALID_DATA when the counter reply cannot be decoded.
+          ret = SpinelProtocol.ACK_INVALID_DATA;
         }          
       }
 

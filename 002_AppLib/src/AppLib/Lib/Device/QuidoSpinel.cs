@@ -29,7 +29,7 @@ namespace AppLib.Lib.Device
             byte[] data;
             // The reply payload is discarded; only the result code from the exchange reaches the
             // caller.
-            return spinel.MasterSendAndReceive(addr, 0x20, out_list(new ByteBuffer(), outputs).ToArray(), out data);
+            return spinel.MasterSendAndReceive(addr, INST_SET_OUTPUT, out_list(new ByteBuffer(), outputs).ToArray(), out data);
         }
         public int SetOutputs(bool[] outputs)
         {
@@ -159,11 +159,11 @@ namespace AppLib.Lib.Device
                 ByteBuffer param = SpinelProtocol.GetPacketData(bytes);
                 // Each probe record is 18 bytes. For example, 36 available bytes give two probes,
                 // and any remainder below 18 is dropped.
-                int pos = param.Available / 18;
-                states       = new bool[pos];
-                temperatures = new double[pos];
+                int count = param.Available / 18;
+                states       = new bool[count];
+                temperatures = new double[count];
 
-                for (int x = 0; x < pos; x++)
+                for (int x = 0; x < count; x++)
                 {
                     // The read position is set again for each record, starting one byte into the
                     // payload and stepping by 18. Only the flag byte, a skipped 16-bit field and a

@@ -137,17 +137,17 @@ namespace AppLib.Lib.Device
         {
             int rslt = -1;
             data = null;
-            byte[] param;
+            byte[] resp;
             // A single zero byte is sent as the parameter.
-            rslt = spinel.MasterSendAndReceive(addr, INST_MEASURE, new byte[1], out param);
+            rslt = spinel.MasterSendAndReceive(addr, INST_MEASURE, new byte[1], out resp);
             if (rslt == 0)
             {
                 List<MeasureResult> list = new List<MeasureResult>(4);
                 // Reading starts at offset 7, past the packet header, and takes 4-byte records
                 // (type, state, 16-bit value) until fewer than 4 bytes remain. That trailing part
                 // includes any checksum and end bytes.
-                ByteBuffer buff = new ByteBuffer(param, true);
-                buff.ReadIndex = 7;
+                ByteBuffer buff = new ByteBuffer(resp, true);
+                buff.ReadIndex = SpinelProtocol.DataPosition;
                 while (buff.Available >= 4)
                 {
                     MeasureResult item = new MeasureResult();
@@ -170,13 +170,13 @@ namespace AppLib.Lib.Device
         {
             int rslt = -1;
             data = null;
-            byte[] param;
-            rslt = spinel.MasterSendAndReceive(addr, INST_MEASURE_EXT, new byte[1], out param);
+            byte[] resp;
+            rslt = spinel.MasterSendAndReceive(addr, INST_MEASURE_EXT, new byte[1], out resp);
             if (rslt == 0)
             {
                 List<MeasureResultExt> list = new List<MeasureResultExt>(4);
-                ByteBuffer buff = new ByteBuffer(param, true);
-                buff.ReadIndex = 7;
+                ByteBuffer buff = new ByteBuffer(resp, true);
+                buff.ReadIndex = SpinelProtocol.DataPosition;
                 // Each record is 18 bytes: type, state, a 16-bit value, a 4-byte float and a
                 // 10-byte string. Any shorter tail is ignored.
                 while (buff.Available >= 18)
@@ -247,21 +247,21 @@ namespace AppLib.Lib.Device
         {
             int rslt = -1;
             info = new SnInfo();
-            byte[] param;
-            rslt = spinel.MasterSendAndReceive(addr, INST_SERIAL_NUMBER, null, out param);
+            byte[] resp;
+            rslt = spinel.MasterSendAndReceive(addr, INST_SERIAL_NUMBER, null, out resp);
             if (rslt == 0)
             {
-                // A reply shorter than 17 bytes returns 3, as PapagoSpinel.GetOutput does, and info
+                // A reply shorter than 17 bytes returns ACK_INVALID_DATA, as PapagoSpinel.GetOutput does, and info
                 // keeps its zero defaults.
-                if (param.Length >= 17)
+                if (resp.Length >= 17)
                 {
-                    ByteBuffer buff = new ByteBuffer(param, true);
-                    buff.ReadIndex = 7;
+                    ByteBuffer buff = new ByteBuffer(resp, true);
+                    buff.ReadIndex = SpinelProtocol.DataPosition;
                     info.ProductNumber = buff.Read_UInt16();
                     info.SerialNumber = buff.Read_UInt16();
                     info.Date = buff.Read_UInt32();
                 }
-                else rslt = 3;
+                else rslt = SpinelProtocol.ACK_INVALID_DATA;
             }
             return rslt;
         }
@@ -274,16 +274,16 @@ namespace AppLib.Lib.Device
         public static int GetTime(SpinelProtocol spinel, int addr, out DateTime date)
         {
             int rslt = -1;
-            byte[] param;
-            rslt = spinel.MasterSendAndReceive(addr, INST_TIME_READ, null, out param);
+            byte[] resp;
+            rslt = spinel.MasterSendAndReceive(addr, INST_TIME_READ, null, out resp);
             if (rslt == 0)
             {
                 // From offset 7 the reply holds hour, minute and second, then one byte that is not
                 // read, then day, month, year. The year byte counts from 2000.
-                if (param.Length >= 16)
+                if (resp.Length >= 16)
                 {
-                    int pos = 7;
-                    date = new DateTime(2000 + param[pos + 6], param[pos + 5], param[pos + 4], param[pos], param[pos + 1], param[pos + 2]);
+                    int pos = SpinelProtocol.DataPosition;
+                    date = new DateTime(2000 + resp[pos + 6], resp[pos + 5], resp[pos + 4], resp[pos], resp[pos + 1], resp[pos + 2]);
                 }
                 else
                 {
