@@ -69,7 +69,7 @@ namespace AppLib.Lib.Comm
 
 		public int Ready
 		{
-			get { int ready = 0; return ready; }
+			get { return 0; }
 		}
 
 		public bool AsyncReceiveSupport
@@ -189,8 +189,8 @@ namespace AppLib.Lib.Comm
 						}
 						if ((packet != null) && (packet.Status == HidDeviceData.ReadStatus.Success)) {
 							byte[] buf = ReportEncoder.Decode(hidDevice, packet.Data);
-							ByteBuffer rr = new ByteBuffer(buf, true);
-							if (commLog) { Log.Write(LogType.CommunicationReceive, rr.ToString()); }
+							ByteBuffer received = new ByteBuffer(buf, true);
+							if (commLog) { Log.Write(LogType.CommunicationReceive, received.ToString()); }
 							return buf;
 						}
 						else { return new byte[0]; }

@@ -266,7 +266,7 @@ namespace AppLib.Lib.Comm {
         private static void SendCallback(IAsyncResult ar) {
             try {
                 var soc = (Socket)ar.AsyncState;
-                int bytes_sent = soc.EndSend(ar);
+                soc.EndSend(ar);
             }
             catch (Exception exc) {
                 Log.Write(exc);

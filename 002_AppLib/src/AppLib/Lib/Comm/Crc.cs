@@ -225,8 +225,8 @@ namespace AppLib.Lib.Comm
 				// The input byte, reflected if InputRev is set, is XORed into the top byte of the
 				// register before the table lookup.
 				crc = (crc ^ (uint)(CrcBitrev[data[offset++]] << (CrcWidth - 8))) & CrcMask;
-				byte op2 = (byte)(crc >> (CrcWidth-8));
-				crc = ((crc << 8) ^ CrcTab[op2]) & CrcMask;
+				byte index = (byte)(crc >> (CrcWidth-8));
+				crc = ((crc << 8) ^ CrcTab[index]) & CrcMask;
 				length--;
 			}
 			return Result(crc);
@@ -250,7 +250,7 @@ namespace AppLib.Lib.Comm
 		/// </summary>
 		public uint Update(byte data)
 		{
-			CrcState = ((CrcState << 8) ^ CrcTab[((int)(CrcState >> (CrcWidth - 8)) ^ CrcBitrev[(int)data]) & 0xff]) & CrcMask;
+			CrcState = ((CrcState << 8) ^ CrcTab[((int)(CrcState >> (CrcWidth - 8)) ^ CrcBitrev[data]) & 0xff]) & CrcMask;
 			return Result(CrcState);
 		}
 
@@ -356,7 +356,7 @@ namespace AppLib.Lib.Comm
 		public static ushort Swap(ushort data)
 		{
 			// Same steps over 16 bits, e.g. 0x0001 becomes 0x8000.
-			uint tmp = (uint)data;
+			uint tmp = data;
 			tmp = ((tmp & 0xFF00) >> 8) | ((tmp & 0x00FF) << 8);
 			tmp = ((tmp & 0xF0F0) >> 4) | ((tmp & 0x0F0F) << 4);
 			tmp = ((tmp & 0xCCCC) >> 2) | ((tmp & 0x3333) << 2);
@@ -368,7 +368,7 @@ namespace AppLib.Lib.Comm
 		public static byte Swap(byte data)
 		{
 			// Same steps over 8 bits, e.g. 0x01 becomes 0x80 and 0x0F becomes 0xF0.
-			uint tmp = (uint)data;
+			uint tmp = data;
 			tmp = ((tmp & 0xF0) >> 4) | ((tmp & 0x0F) << 4);
 			tmp = ((tmp & 0xCC) >> 2) | ((tmp & 0x33) << 2);
 			tmp = ((tmp & 0xAA) >> 1) | ((tmp & 0x55) << 1);

@@ -97,7 +97,7 @@ namespace AppLib.Lib.Comm
 								Manufacturer = manufacturer,
 								Product = product,
 								SerialNumber = serial_number,
-								Device = dev as HidDevice
+								Device = hid
 							};
 
 							ret.Add(si_found);

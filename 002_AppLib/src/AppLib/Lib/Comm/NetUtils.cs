@@ -73,10 +73,10 @@ namespace AppLib.Lib.Comm
 
 		private static void register_interfaces()
 		{
-			RegisterCommInterface("TCP_CLIENT", typeof(CommTcpClient));
-			RegisterCommInterface("SERIAL_PORT", typeof(CommSerial));
-			RegisterCommInterface("FTDI_SERIAL", typeof(CommFtdi));
-			RegisterCommInterface("HID_DEVICE", typeof(CommHid));
+			RegisterCommInterface(CommTcpClient.PROVIDER_NAME, typeof(CommTcpClient));
+			RegisterCommInterface(CommSerial.PROVIDER_NAME, typeof(CommSerial));
+			RegisterCommInterface(CommFtdi.PROVIDER_NAME, typeof(CommFtdi));
+			RegisterCommInterface(CommHid.PROVIDER_NAME, typeof(CommHid));
 		}
 
 		/// <summary>
