@@ -60,7 +60,7 @@ namespace AppLib.Lib.Comm
 
 		private SerialPort CommPort = new SerialPort();
 
-		private ICommProvider_Delegates.AsyncReceiveDelegate ReceiveHander = null;
+		private ICommProvider_Delegates.AsyncReceiveDelegate ReceiveHandler = null;
 
 		/// <summary>
 		/// Safety net for a port left open: it logs a warning and releases the handle. It does
@@ -296,7 +296,7 @@ namespace AppLib.Lib.Comm
 
 		public void SetAsyncReceiveHandler(ICommProvider_Delegates.AsyncReceiveDelegate handler, object state)
 		{
-			ReceiveHander = handler; ReceiveState = state;
+			ReceiveHandler = handler; ReceiveState = state;
 		}
 		public bool AsyncReceiveSupport
 		{
@@ -334,7 +334,7 @@ namespace AppLib.Lib.Comm
 					Log.Write(LogType.CommunicationReceive, "{0} {1}", CommPort.PortName, buffer.ToHexadecimalString(' '));
 				}
 
-				if (ReceiveHander != null) ReceiveHander(buffer, count, ReceiveState);
+				if (ReceiveHandler != null) ReceiveHandler(buffer, count, ReceiveState);
 			}
 		}
 		#endregion

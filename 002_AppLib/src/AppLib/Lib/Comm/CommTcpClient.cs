@@ -10,7 +10,7 @@ namespace AppLib.Lib.Comm {
 	/// CommTcpClien communication client
 	/// </summary>
 	internal class CommTcpClient:ICommProvider, IConnectable, IDisposable {
-		public const int WSAETIMEDOUT=10060  /* Protokolová silá překročena */;
+		public const int WSAETIMEDOUT=(int)SocketError.TimedOut  /* Protokolová silá překročena */;
 		public const string PROVIDER_NAME = "TCP_CLIENT";
 		public static bool AsyncDriver = true;
 		static CommTcpClient() {
@@ -78,7 +78,7 @@ namespace AppLib.Lib.Comm {
             ConnectEvent.Reset();
             ConnectResult = false;
             ConnectException = null;
-            CommSocket.BeginConnect(ipaddress, Port, ConnectCalback, CommSocket);
+            CommSocket.BeginConnect(ipaddress, Port, ConnectCallback, CommSocket);
             // The wait is bounded by ConnectTimeout; if the callback has not signalled by then,
             // the socket is closed and a timeout SocketException is raised. A failure captured by
             // the callback is rethrown instead of the generic timeout.
@@ -98,7 +98,7 @@ namespace AppLib.Lib.Comm {
 		/// Runs on an I/O thread. ConnectResult and ConnectException are read by the waiting thread
 		/// only after ConnectEvent is set.
 		/// </summary>
-		private void ConnectCalback(IAsyncResult ar) {
+		private void ConnectCallback(IAsyncResult ar) {
 			try {
 				ConnectResult = false;
 				Socket soc = ar.AsyncState as Socket;
@@ -400,7 +400,7 @@ namespace AppLib.Lib.Comm {
 				if (Listener== null) {
 					listener = new TcpListener(ServerAddress, TcpPort);
 					listener.Start();
-					listener.BeginAcceptSocket(AcceptCalback, listener);
+					listener.BeginAcceptSocket(AcceptCallback, listener);
 					Listener = listener;
 					rslt = true;
 				}
@@ -418,7 +418,7 @@ namespace AppLib.Lib.Comm {
 			return rslt;
 		}
 
-		private void AcceptCalback(IAsyncResult ar) {
+		private void AcceptCallback(IAsyncResult ar) {
 			var accept = (TcpListener) ar.AsyncState;
             try {
                 var socket = accept.EndAcceptSocket(ar);
@@ -440,7 +440,7 @@ namespace AppLib.Lib.Comm {
                 // The next accept is posted only after this one is handled. If EndAcceptSocket
                 // throws, for example once the listener is stopped, the error is logged and
                 // listening ends.
-                accept.BeginAcceptSocket(AcceptCalback, accept);
+                accept.BeginAcceptSocket(AcceptCallback, accept);
             }
 			catch (Exception exc) {
 				Log.Write(exc);
