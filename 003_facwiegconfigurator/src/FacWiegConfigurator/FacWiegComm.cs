@@ -35,7 +35,7 @@ namespace FacWiegConfigurator
 
         private const int TIMER_EVENT_ID = 100;
 
-        private const int LOG_MODE_VERBOSE = 64;
+        private const LogType LOG_MODE_VERBOSE = LogType.Detail;
 
         #endregion
 
@@ -285,7 +285,7 @@ namespace FacWiegConfigurator
                     }
                     catch (Exception ex)
                     {
-                        if (((int)Log.LogMode & LOG_MODE_VERBOSE) != 0)
+                        if ((Log.LogMode & LOG_MODE_VERBOSE) != 0)
                             Log.Write(ex);
                         operationResult = RESULT_NO_CONNECT;
                         resultObj = ex;
@@ -336,13 +336,13 @@ namespace FacWiegConfigurator
 
 
 
-        public void StartStatePooling(Func<Message, object> result)
+        public void StartStatePolling(Func<Message, object> result)
         {
             if(State==CommState.Connected)
             {
                 // The fixed TIMER_EVENT_ID tags the polling message so it can be told apart from
                 // other queued work.
-                handler.Send(TIMER_EVENT_ID, statePool, result);
+                handler.Send(TIMER_EVENT_ID, statePoll, result);
             }
         }
 
@@ -350,7 +350,7 @@ namespace FacWiegConfigurator
         /// Polls device state every 500 ms and reschedules itself while connected; after Disconnect
         /// sets the state to Idle the next run stops the loop.
         /// </summary>
-        private object statePool(Message arg)
+        private object statePoll(Message arg)
         {
             if(State==CommState.Connected)
             {
@@ -385,7 +385,7 @@ namespace FacWiegConfigurator
 
                 responseHandler.Send(result, operationResult, 0, state);
 
-                handler.SendDelayed(500, TIMER_EVENT_ID, statePool, result);
+                handler.SendDelayed(500, TIMER_EVENT_ID, statePoll, result);
             }
 
             return null;

@@ -239,7 +239,7 @@ namespace FacWiegConfigurator
 
                         // The first payload byte is read only to skip it; it matches the 0x00
                         // written after the command code in Command.
-                        var b0 = buffer.Read_Byte();
+                        buffer.Read_Byte();
                         ret.Version = buffer.Read_Byte();
                         ret.Length = buffer.Read_Byte();
                         ret.Protocol = (ProtocolType)buffer.Read_Byte();
@@ -355,7 +355,7 @@ namespace FacWiegConfigurator
                     state.WiegandInvalidId = (flags & CMD_STATE_WIEGAND_INVALID_ID) == CMD_STATE_WIEGAND_INVALID_ID;
                     state.LastId_Valid = (flags & CMD_STATE_WIEGAND_VALID) == CMD_STATE_WIEGAND_VALID;
                     state.LastId = buffer.Read_UInt64_BE();
-                    state.LastId_Bits = (byte)buffer.Read_Byte();
+                    state.LastId_Bits = buffer.Read_Byte();
                     state.LastId_Time = buffer.Read_UInt32_BE();
                     state.UpTime = buffer.Read_UInt32_BE();
                 }

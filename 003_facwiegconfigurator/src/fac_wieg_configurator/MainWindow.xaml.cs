@@ -395,18 +395,17 @@ namespace fac_wieg_configurator
                     string tag = ((ComboBoxItem)cbxWiegandDataSize.SelectedItem).Tag.ToString();
                     UInt32.TryParse(tag, out config.Wiegand_DataSize);
 
-                    bool master = false;
+                    bool fatek = false;
 
-                    // Despite its name, master is true for both Fatek tabs; it only chooses which
-                    // address box is read.
+                    // True for both Fatek tabs; it chooses which address box is read.
                     if (tabProtocol.SelectedItem == tabFatekMaster)
                     {
-                        master = true;
+                        fatek = true;
                         config.Protocol = FacWiegDevice.Configuration.ProtocolType.FATEK_MASTER;
                     }
                     else if (tabProtocol.SelectedItem == tabFatekSlave)
                     {
-                        master = true;
+                        fatek = true;
                         config.Protocol = FacWiegDevice.Configuration.ProtocolType.FATEK_SLAVE;
                     }
                     else if (tabProtocol.SelectedItem == tabModbusMaster)
@@ -418,7 +417,7 @@ namespace fac_wieg_configurator
                         config.Protocol = FacWiegDevice.Configuration.ProtocolType.MODBUS_RTU_SLAVE;
                     }
 
-                    if (master) UInt32.TryParse(edtFMaddr.Text, out config.Protocol_Address);
+                    if (fatek) UInt32.TryParse(edtFMaddr.Text, out config.Protocol_Address);
                     else UInt32.TryParse(edtMMaddr.Text, out config.Protocol_Address);
 
                     fatekRegStringToIndex(edtFtMasterReadyData.Text, out config.Fatek_RegIndicatorEL, out config.Fatek_RegIndicatorIndex);
@@ -597,14 +596,14 @@ namespace fac_wieg_configurator
 
 
         /// <summary>
-        /// Handles each poll result. Arg1 0 means success, 3 closes the connection, and any other
-        /// value is logged as an error code.
+        /// Handles each poll result. Arg1 RESULT_OK means success, RESULT_NO_CONNECT closes the
+        /// connection, and any other value is logged as an error code.
         /// </summary>
         private Object stateResult(Message msg)
         {
             switch (msg.Arg1)
             {
-                case 0:
+                case FacWiegComm.RESULT_OK:
                     FacWiegDevice.CmdStateData state = (FacWiegDevice.CmdStateData)msg.Obj;
                     if (state != null)
                     {
@@ -645,7 +644,7 @@ namespace fac_wieg_configurator
                         Log.Write(LogType.Error, "Invalid msg.Obj type");
                     }
                     break;
-                case 3:
+                case FacWiegComm.RESULT_NO_CONNECT:
                     Comm.Disconnect(disconnectResult);
                     break;
                 default:
@@ -658,7 +657,7 @@ namespace fac_wieg_configurator
         private Object connectResult(Message msg)
         {
 
-            if (msg.Arg1 == 0)
+            if (msg.Arg1 == FacWiegComm.RESULT_OK)
             {
                 FacWiegComm.ConnectResultInfo info = msg.Obj as FacWiegComm.ConnectResultInfo;
 
@@ -678,7 +677,7 @@ namespace fac_wieg_configurator
                     // Polling starts only after a successful connect, so stateResult always sees a
                     // connected session; its first poll is the new session's baseline.
                     lastState = null;
-                    Comm.StartStatePooling(stateResult);
+                    Comm.StartStatePolling(stateResult);
                 }
             }
             else
@@ -696,7 +695,7 @@ namespace fac_wieg_configurator
             tabContent.SelectedItem = tabMonitor;
         }
 
-        private void BtnSetttings_Click(object sender, RoutedEventArgs e)
+        private void BtnSettings_Click(object sender, RoutedEventArgs e)
         {
             if (Comm.State != FacWiegComm.CommState.Connected) Comm.Connect(connectResult, CommPort);
             tabContent.SelectedItem = tabSettings;
@@ -709,13 +708,13 @@ namespace fac_wieg_configurator
 
         /// <summary>
         /// Accepts a coil address (1–65536) or a discrete input address (100001–165536). Empty text
-        /// is allowed and gives -1. Colors the box green or red. The returned value is true when
-        /// the text is valid, despite the name "bad".
+        /// is allowed and gives -1. Colors the box green or red. Returns true when the text is
+        /// valid.
         /// </summary>
         Boolean mbCoilVerify(TextBox edit, out int resultAddress)
         {
             Boolean ret = false;
-            Boolean bad = false;
+            Boolean valid = false;
 
             String text = edit.Text.Trim();
             resultAddress = 0;
@@ -751,13 +750,13 @@ namespace fac_wieg_configurator
             if (ret)
             {
                 edit.Foreground = OkColor;
-                bad = true;
+                valid = true;
             }
             else
             {
                 edit.Foreground = BadColor;
             }
-            return bad;
+            return valid;
         }
 
         /// <summary>
@@ -767,7 +766,7 @@ namespace fac_wieg_configurator
         Boolean mbRegisterVerify(TextBox edit, out int resultAddress)
         {
             Boolean ret = false;
-            Boolean bad = false;
+            Boolean valid = false;
 
             String text = edit.Text.Trim();
             resultAddress = 0;
@@ -803,13 +802,13 @@ namespace fac_wieg_configurator
             if (ret)
             {
                 edit.Foreground = OkColor;
-                bad = true;
+                valid = true;
             }
             else
             {
                 edit.Foreground = BadColor;
             }
-            return bad;
+            return valid;
         }
 
         /// <summary>
@@ -819,7 +818,7 @@ namespace fac_wieg_configurator
         Boolean fatRegisterVerify(TextBox edit, out String resultAddress)
         {
             Boolean ret = false;
-            Boolean bad = false;
+            Boolean valid = false;
 
             String text = edit.Text.Trim().ToUpper();
             resultAddress = string.Empty;
@@ -857,13 +856,13 @@ namespace fac_wieg_configurator
             if (ret)
             {
                 edit.Foreground = OkColor;
-                bad = true;
+                valid = true;
             }
             else
             {
                 edit.Foreground = BadColor;
             }
-            return bad;
+            return valid;
         }
 
 
@@ -874,7 +873,7 @@ namespace fac_wieg_configurator
         Boolean fatRelayVerify(TextBox edit, out String resultAddress)
         {
             Boolean ret = false;
-            Boolean bad = false;
+            Boolean valid = false;
 
             String text = edit.Text.Trim().ToUpper();
             resultAddress = string.Empty;
@@ -910,13 +909,13 @@ namespace fac_wieg_configurator
             if (ret)
             {
                 edit.Foreground = OkColor;
-                bad = true;
+                valid = true;
             }
             else
             {
                 edit.Foreground = BadColor;
             }
-            return bad;
+            return valid;
         }
 
         private void TxtMbSlaveDataReady_TextChanged(object sender, TextChangedEventArgs e)
@@ -1084,7 +1083,7 @@ namespace fac_wieg_configurator
 
         private Object writeConfigResult(Message arg)
         {
-            if (arg.Arg1 == 0)
+            if (arg.Arg1 == FacWiegComm.RESULT_OK)
             {
                 FacWiegDevice.Configuration value = arg.Obj as FacWiegDevice.Configuration;
                 if (value != null)
@@ -1104,7 +1103,7 @@ namespace fac_wieg_configurator
 
         private Object readConfigResult(Message arg)
         {
-            if (arg.Arg1 == 0)
+            if (arg.Arg1 == FacWiegComm.RESULT_OK)
             {
                 FacWiegDevice.Configuration value = arg.Obj as FacWiegDevice.Configuration;
                 if (value != null)
