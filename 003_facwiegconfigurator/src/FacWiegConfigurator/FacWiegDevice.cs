@@ -40,7 +40,7 @@ namespace FacWiegConfigurator
 
         public int CmdInfo(out CmdInfoData slaveInfo)
         {
-            var info = new CmdInfoData(0, PRODUCT_NUMBER, PRODUCT_VERSION, 0);
+            var info = new CmdInfoData(PROTOCOL_VERSION, PRODUCT_NUMBER, PRODUCT_VERSION, HW_VARIANT);
             return base.CmdInfo(info, out slaveInfo);
         }
 
