@@ -251,8 +251,8 @@ namespace AppLib.Lib.Device
             rslt = spinel.MasterSendAndReceive(addr, INST_SERIAL_NUMBER, null, out resp);
             if (rslt == 0)
             {
-                // A reply shorter than 17 bytes returns ACK_INVALID_DATA, as PapagoSpinel.GetOutput does, and info
-                // keeps its zero defaults.
+                // A reply shorter than 17 bytes returns ACK_INVALID_DATA, as PapagoSpinel.GetOutput
+                // does, and info keeps its zero defaults.
                 if (resp.Length >= 17)
                 {
                     ByteBuffer buff = new ByteBuffer(resp, true);
